@@ -149,6 +149,24 @@ namespace EasyGeneratePaper.Updater
             }
         }
 
+        private static void CopyFileWithRetry(string sourcePath, string destinationPath)
+        {
+            // 主程序刚退出时文件可能仍被占用，按固定间隔重试，用尽次数后抛出最后一次异常。
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Copy(sourcePath, destinationPath, true);
+                    return;
+                }
+                catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && attempt < MaxCopyRetries)
+                {
+                    Log($"复制文件失败（第 {attempt} 次），稍后重试：{destinationPath}，{ex.Message}");
+                    Thread.Sleep(CopyRetryDelayMs);
+                }
+            }
+        }
+
         private static void CleanupUpdateDirectory(string manifestPath)
         {
             try
