@@ -217,7 +217,7 @@ public static class MarkdownDocxConverter
         List<(byte[] bytes, string mime)> images = [];
         var md2 = await ExtractImagesAsync(md, images, report, ct).ConfigureAwait(false);
         report.ImagesInlined = images.Count;
-        report.ImagesFailed = CountImages(md) - images.Count;
+        report.ImagesFailed = report.ImageErrors.Count; // data URI 原样保留，不算失败
 
         // 2) 公式 -> 公式占位
         List<(string latex, bool block)> formulas = [];
@@ -583,6 +583,7 @@ public static class MarkdownDocxConverter
         {
             "image/png" => ImagePartType.Png,
             "image/gif" => ImagePartType.Gif,
+            "image/webp" => new PartTypeInfo("image/webp", ".webp"),
             _ => ImagePartType.Jpeg
         };
         var imgPart = mainPart.AddImagePart(partType);

@@ -106,7 +106,7 @@ public sealed class LatexParser
                         Flush();
                         string env = ReadGroupRaw();
                         var rows = ParseRows(env);
-                        nodes.Add(new EquationArrayNode { Rows = rows, OpenDelim = env == "cases" ? "{" : "" });
+                        nodes.Add(new EquationArrayNode { Rows = rows, OpenDelim = env switch { "cases" => "{", "bmatrix" => "[", "pmatrix" => "(", _ => "" } });
                         continue;
                     }
                     case "text": case "mbox": case "hbox": case "textrm": case "mathrm": case "mathbf":
@@ -122,9 +122,10 @@ public sealed class LatexParser
                         ParseArg();
                         buf.Append('○');
                         continue;
-                    case "notag": case "label": case "nonumber": case "tag":
-                        // The argument is parsed and thrown away; for \notag and \nonumber, which
-                        // take none, this swallows the next symbol or group.
+                    case "notag": case "nonumber":
+                        continue;
+                    case "label": case "tag":
+                        // The argument is parsed and thrown away.
                         ParseArg();
                         continue;
                     case "hspace": case "vspace":

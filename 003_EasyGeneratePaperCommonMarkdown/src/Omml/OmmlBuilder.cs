@@ -99,16 +99,11 @@ public static partial class OmmlBuilder
     {
         // OMML 里定界符放在 <m:dPr> 中（若没有定界符，就完全省略）。
         var del = new Delimiter();
-        // Opening and closing characters are set independently, so a delimiter with only one side
-        // stays one-sided.
+        // Both characters are written, an empty one included, so a delimiter with only one side
+        // stays one-sided (an omitted begChr/endChr shows as "(" / ")" in Word).
         if (!string.IsNullOrEmpty(d.Open) || !string.IsNullOrEmpty(d.Close))
         {
-            var props = new DelimiterProperties();
-            if (!string.IsNullOrEmpty(d.Open))
-                props.Append(new BeginChar { Val = d.Open });
-            if (!string.IsNullOrEmpty(d.Close))
-                props.Append(new EndChar { Val = d.Close });
-            del.Append(props);
+            del.Append(new DelimiterProperties(new BeginChar { Val = d.Open }, new EndChar { Val = d.Close }));
         }
         var inner = new Base();
         inner.Append(Emit(d.Content));
@@ -129,9 +124,10 @@ public static partial class OmmlBuilder
         // 如果有左定界符（cases 的 "{"、matrix 的 "["），用 Delimiter 包起来
         if (!string.IsNullOrEmpty(e.OpenDelim))
         {
-            // Only the begin character is set on this wrapper; no end character is given.
+            // 右定界符与左侧配对；cases 右侧为空（省略 endChr 时 Word 默认显示 ")"）
+            var close = e.OpenDelim switch { "[" => "]", "(" => ")", _ => "" };
             return new Delimiter(
-                new DelimiterProperties(new BeginChar { Val = e.OpenDelim }),
+                new DelimiterProperties(new BeginChar { Val = e.OpenDelim }, new EndChar { Val = close }),
                 new Base(ea)
             );
         }
