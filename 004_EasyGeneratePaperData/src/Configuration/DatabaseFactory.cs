@@ -264,7 +264,8 @@ public static class DatabaseFactory
                         DateTime createTime;
                         // Numbers are read as DateTime ticks. Text that parses as neither ticks
                         // nor a date gets the current time, so the row is never left unset.
-                        if (long.TryParse(ticksStr.Trim(), out var ticks) && ticks > 0)
+                        if (long.TryParse(ticksStr.Trim(), out var ticks) && ticks > 0
+                            && ticks >= DateTime.MinValue.Ticks && ticks <= DateTime.MaxValue.Ticks)
                         {
                             createTime = new DateTime(ticks);
                         }
