@@ -1,13 +1,5 @@
 namespace EasyGeneratePaper.Services.Common;
 
-/// <summary>同步业务结果状态码。</summary>
-public enum ResultCode
-{
-    Success = 0,
-    Error = 1,
-    InvalidParameters = 2,
-}
-
 public class ServiceResult
 {
     public bool Success { get; init; }

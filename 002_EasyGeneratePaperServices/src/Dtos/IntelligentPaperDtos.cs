@@ -24,13 +24,13 @@ public static class UseFrequencyThresholds
     public static bool IsMatch(UseFrequencyMode mode, int useTimes)
     {
         // High matches 7 or more uses and Low matches 0 to 2, so Never (exactly 0) is also Low.
-        // Unknown modes match every question, as All does.
+        // Unknown modes match every question, as Ignore does.
         return mode switch
         {
             UseFrequencyMode.High => useTimes > HighMinExclusive,
             UseFrequencyMode.Low => useTimes < LowMaxExclusive,
             UseFrequencyMode.Never => useTimes == NeverValue,
-            UseFrequencyMode.All => true,
+            UseFrequencyMode.Ignore => true,
             _ => true
         };
     }

@@ -7,6 +7,16 @@ namespace EasyGeneratePaper.Services.Dtos
         public DateTime InputDateTime { get; set; }
     }
 
+    /// <summary>待审核列表分页结果</summary>
+    public sealed class QuestionAuditPagedResultDto
+    {
+        public List<QuestionAuditItemDto> Items { get; set; } = [];
+        public int TotalCount { get; set; }
+        public int PageIndex { get; set; }
+        public int PageSize { get; set; }
+        public int TotalPages { get; set; }
+    }
+
     /// <summary>审核保存提交 DTO</summary>
     public sealed class AuditSubmissionDto
     {

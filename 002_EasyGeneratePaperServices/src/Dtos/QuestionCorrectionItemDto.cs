@@ -9,6 +9,16 @@ namespace EasyGeneratePaper.Services.Dtos
         public DateTime CreateTime { get; set; }
     }
 
+    /// <summary>纠错列表分页结果</summary>
+    public sealed class QuestionCorrectionPagedResultDto
+    {
+        public List<QuestionCorrectionItemDto> Items { get; set; } = [];
+        public int TotalCount { get; set; }
+        public int PageIndex { get; set; }
+        public int PageSize { get; set; }
+        public int TotalPages { get; set; }
+    }
+
     public sealed class QuestionCorrectionInfoDto
     {
         public double DifficultyValue { get; set; }

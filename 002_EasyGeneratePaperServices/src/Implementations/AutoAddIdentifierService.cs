@@ -64,12 +64,12 @@ public sealed class AutoAddIdentifierService : IAutoAddIdentifierService
         var outputPath = BuildOutputPath(sourceFilePath, outputFolderPath);
         var result = new AutoAddIdentifierResult { OutputFilePath = outputPath };
 
+        // The copy stays outside the try: with overwrite false an existing output file makes Copy
+        // throw, and that file is the user's, so the cleanup below must not delete it.
+        File.Copy(sourceFilePath, outputPath, overwrite);
+
         try
         {
-            // With overwrite false an existing output file makes Copy throw, and the catch below
-            // then deletes that pre-existing file.
-            File.Copy(sourceFilePath, outputPath, overwrite);
-
             using var document = WordprocessingDocument.Open(outputPath, true);
             var body = (document.MainDocumentPart
                 ?? throw new InvalidOperationException("文件缺少主文档部件，可能不是有效的 Word 文档")).Document.Body

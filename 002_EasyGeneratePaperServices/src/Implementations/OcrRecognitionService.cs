@@ -100,7 +100,7 @@ public sealed class OcrRecognitionService : IOcrRecognitionService
             _logger.LogInformation("OCR 识别完成（引擎直出 docx），页数：{PageCount}，docx：{DocxPath}",
                 result.PageCount, docxPath);
 
-            return new OcrArtifacts(MarkdownPath: null, DocxPath: docxPath, result.PageCount, MathOk: null);
+            return new OcrArtifacts(MarkdownPath: null, DocxPath: docxPath, result.PageCount, FormulaCount: null);
         }
 
         // 7. 通用路径：写 md → MarkdownToDocxConverter → docx。

@@ -315,7 +315,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         var sourcePath = _auditHtmlService.GetSourceFilePath(
             item.TestQuestionId,
             sourceKind,
-            resolved: null);
+            baseDirectory: null);
         if (sourcePath is null)
         {
             _logger.LogWarning("题目 {Id} 的{Kind}源文件缺失，拼装降级为占位文本",

@@ -40,11 +40,11 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
             {
                 var kw = keyword.Trim();
 
-                // Any mode other than Note searches the question content; Note matches against
-                // QuestionNo.
+                // Any mode other than QuestionNo searches the question content; QuestionNo matches
+                // against the QuestionNo column.
                 query = mode switch
                 {
-                    QuestionCorrectionSearchMode.Note =>
+                    QuestionCorrectionSearchMode.QuestionNo =>
                         query.Where(x => x.QuestionNo != null && x.QuestionNo.Contains(kw)),
 
                     _ =>

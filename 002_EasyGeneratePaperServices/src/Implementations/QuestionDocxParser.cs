@@ -186,14 +186,14 @@ public sealed class QuestionDocxParser
         }
 
         // PaperType stays at its default when no answer marker exists. Example: Q Q A A is
-        // Objective; Q A Q A is SubjectiveMix.
+        // AnswersAtEnd; Q A Q A is AnswerAfterEachQuestion.
         var firstAnswerPos = orderedMarkers.IndexOf('A');
         if (firstAnswerPos >= 0)
         {
             var hasQuestionAfterAnswer = orderedMarkers.Skip(firstAnswerPos + 1).Contains('Q');
             result.PaperType = hasQuestionAfterAnswer
-                ? QuestionPaperType.SubjectiveMix
-                : QuestionPaperType.Objective;
+                ? QuestionPaperType.AnswerAfterEachQuestion
+                : QuestionPaperType.AnswersAtEnd;
         }
 
         // Pairs the i-th question with the i-th answer by order, so surplus questions or answers

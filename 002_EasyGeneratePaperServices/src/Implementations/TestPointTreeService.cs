@@ -158,7 +158,7 @@ public class TestPointTreeService : ITestPointTreeService
         InvalidateTreeCache();
     }
 
-    public async Task<(bool found, int descendantsDeleted)> DeleteAsync(long id)
+    public async Task<(bool Success, int RemovedQuestionCount)> DeleteAsync(long id)
     {
         var all = await _repository.GetListAsync();
         // An unknown Id reports (false, 0) and deletes nothing.
