@@ -15,6 +15,9 @@ public sealed class OcrModuleOptions
     /// <summary>百度星河社区 Access Token（仅百度API 模式需要）。</summary>
     public string Token { get; set; } = string.Empty;
 
+    /// <summary>百度API 模式的任务接口地址；为空时使用百度星河社区的地址。</summary>
+    public string? PaddleJobsEndpoint { get; set; }
+
     /// <summary>OwnApi 模式的上游基础地址。</summary>
     public string OwnApiBaseUrl { get; set; } = "https://ocr-api.example/";
 

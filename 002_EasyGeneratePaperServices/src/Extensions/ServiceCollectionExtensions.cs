@@ -122,12 +122,12 @@ public static class ServiceCollectionExtensions
         {
             client.Timeout = TimeSpan.FromMinutes(10);
         });
-        // The Paddle engine's job endpoint is fixed here, not configurable. Only Paddle takes
-        // PollInterval and MaxWait.
+        // The Paddle engine's job endpoint defaults to the cloud service unless PaddleJobsEndpoint
+        // sets it. Only Paddle takes PollInterval and MaxWait.
         services.AddSingleton(new PaddleOcrEngineOptions(
             ocrOptions.Token,
             ocrOptions.Model,
-            "https://paddleocr.aistudio-app.com/api/v2/ocr/jobs")
+            ocrOptions.PaddleJobsEndpoint ?? "https://paddleocr.aistudio-app.com/api/v2/ocr/jobs")
         {
             PollInterval = ocrOptions.PollInterval,
             MaxWait = ocrOptions.MaxWait,
@@ -145,8 +145,6 @@ public static class ServiceCollectionExtensions
             RetryBaseDelay = ocrOptions.RetryBaseDelay
         });
         services.AddSingleton(new OcrEngineOptions(ocrOptions.Model, ocrOptions.OptionalPayload));
-        services.AddSingleton<PaddleOcrEngine>();
-        services.AddSingleton<OwnApiOcrEngine>();
         // Any Engine value other than OwnApi resolves to the Paddle engine, including values
         // outside the enum.
         services.AddSingleton<IOcrEngine>(serviceProvider =>

@@ -15,10 +15,10 @@ public sealed class ServicesHost : IDisposable
 
     public ServiceProvider Provider { get; }
 
-    public ServicesHost()
+    public ServicesHost(Action<OcrModuleOptions>? configureOcr = null)
     {
         Provider = new ServiceCollection()
-            .AddSqliteBusinessServices(Path.Combine(Root, "egp.db"))
+            .AddSqliteBusinessServices(Path.Combine(Root, "egp.db"), configureOcr: configureOcr)
             .BuildServiceProvider();
         Provider.EnsureDatabaseInitialized();
     }
