@@ -12,15 +12,18 @@ public sealed class QuestionHtmlService : IQuestionHtmlService
 {
     private readonly IDocxToHtmlConverter _converter;
     private readonly IDocToDocxConverter _docToDocxConverter;
+    private readonly IDocxPreprocessingPipeline _preprocessingPipeline;
     private readonly ILogger<QuestionHtmlService> _logger;
 
     public QuestionHtmlService(
         IDocxToHtmlConverter converter,
         IDocToDocxConverter docToDocxConverter,
+        IDocxPreprocessingPipeline preprocessingPipeline,
         ILogger<QuestionHtmlService> logger)
     {
         _converter = converter;
         _docToDocxConverter = docToDocxConverter;
+        _preprocessingPipeline = preprocessingPipeline;
         _logger = logger;
     }
 
@@ -108,7 +111,9 @@ public sealed class QuestionHtmlService : IQuestionHtmlService
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(htmlPath)!);
-            await _converter.ConvertAsync(docxPath, htmlPath, ct).ConfigureAwait(false);
+            // EQ 域等先在临时副本上预处理，转换完成后 using 清理副本（原 docx 不动）
+            using var prepared = _preprocessingPipeline.Prepare(docxPath);
+            await _converter.ConvertAsync(prepared.Path, htmlPath, ct).ConfigureAwait(false);
             // A conversion that completes without writing the file is treated as a failure and
             // yields null.
             if (File.Exists(htmlPath))
