@@ -163,12 +163,17 @@ public sealed class EqFieldToOmmLPreprocessor : IDocxPreprocessor
                     var root = ReadArgs(1, 2);
                     return new RadicalNode { Degree = root.Count == 2 ? root[0] : null, Radicand = root[^1] };
                 case "s":
-                    // \s\upN(...) 上标、\s\doN(...) 下标，作用于前一个元素
+                    // \s\upN(...) 上标、\s\doN(...) 下标，作用于前一个元素（文本取其末字符）
                     var option = ReadOption();
                     if (option is not ("up" or "do")) throw new FormatException(@"\s 仅支持 \up 与 \do");
                     var script = ReadArgs(1, 1)[0];
                     var baseNodes = new List<MathNode>();
-                    if (before.Count > 0)
+                    if (before.Count > 0 && before[^1] is TextNode { Text.Length: > 1 } text)
+                    {
+                        baseNodes.Add(new TextNode(text.Text[^1..]));
+                        text.Text = text.Text[..^1];
+                    }
+                    else if (before.Count > 0)
                     {
                         baseNodes.Add(before[^1]);
                         before.RemoveAt(before.Count - 1);
