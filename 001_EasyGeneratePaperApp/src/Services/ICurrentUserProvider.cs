@@ -1,5 +1,3 @@
-using EasyGeneratePaper.Common.Models;
-
 namespace EasyGeneratePaper.App.Services;
 
 /// <summary>提供当前登录用户。</summary>

@@ -23,6 +23,3 @@ public interface ILocalSettingsService
     /// <param name="value">值。</param>
     void SetValue(string key, string value);
 }
-
-/// <summary>登录凭证。</summary>
-public sealed record LoginCredential(string Phone, string Password);

@@ -225,8 +225,8 @@ public partial class ForgotPasswordViewModel(
     {
         return code switch
         {
-            ResultCode.AccountNotFound => "该手机号未注册",
-            ResultCode.AccountEmailMismatch => "手机号与注册邮箱不匹配，请确认注册时填写的邮箱",
+            ResultCode.UserNotFound => "该手机号未注册",
+            ResultCode.EmailMismatch => "手机号与注册邮箱不匹配，请确认注册时填写的邮箱",
             ResultCode.DatabaseError => "数据库访问异常，请稍后重试",
             _ => message ?? "操作失败，请重试"
         };

@@ -121,8 +121,8 @@ public partial class LoginViewModel : ObservableValidator
         return code switch
         {
             ResultCode.UserNotFound => "该手机号未注册",
-            ResultCode.InvalidPassword => "密码错误",
-            ResultCode.DatabaseAccessError => "数据库访问异常，请稍后重试",
+            ResultCode.PasswordIncorrect => "密码错误",
+            ResultCode.DatabaseError => "数据库访问异常，请稍后重试",
             _ => message ?? "登录失败，请重试"
         };
     }

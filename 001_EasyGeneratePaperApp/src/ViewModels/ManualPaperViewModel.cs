@@ -380,7 +380,7 @@ public partial class ManualPaperViewModel : ViewModelBase
         if (slot.QuestionHtmlPath != null) return;
         try
         {
-            var html = await _htmlService.EnsureHtmlsAsync(slot.TestQuestionId, parentId: null);
+            var html = await _htmlService.EnsureHtmlsAsync(slot.TestQuestionId);
             // The await may finish after a newer page load; only the load that still owns the
             // current sequence writes the path back.
             if (seq != _htmlLoadSeq) return;
@@ -490,7 +490,7 @@ public partial class ManualPaperViewModel : ViewModelBase
 
         try
         {
-            var html = await _htmlService.EnsureHtmlsAsync(question.TestQuestionId, parentId: null);
+            var html = await _htmlService.EnsureHtmlsAsync(question.TestQuestionId);
             CurrentAnswerHtmlPath = html.AnswerHtmlPath;
         }
         catch (Exception ex)

@@ -117,7 +117,7 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
 
     /// <summary>当前搜索模式。</summary>
     public QuestionCorrectionSearchMode SearchMode =>
-        SearchModeIndex == 0 ? QuestionCorrectionSearchMode.ByQuestionId : QuestionCorrectionSearchMode.ByContent;
+        SearchModeIndex == 0 ? QuestionCorrectionSearchMode.QuestionNo : QuestionCorrectionSearchMode.QuestionContent;
 
     /// <summary>搜索框占位提示。</summary>
     public string SearchHint => SearchModeIndex == 0 ? "请输入题目编号..." : "请输入题目内容...";

@@ -132,8 +132,8 @@ public partial class QuestionImportViewModel : ViewModelBase
 
             ImportProgressText = p.Phase switch
             {
-                QuestionProgressPhase.Deduplicate => $"正在查重 {p.CompletedCount} / {p.TotalCount} 题",
-                QuestionProgressPhase.Convert => $"正在进行文件转换 {p.CompletedCount} / {p.TotalCount} 题",
+                QuestionProgressPhase.DuplicateChecking => $"正在查重 {p.CompletedCount} / {p.TotalCount} 题",
+                QuestionProgressPhase.ConvertingToHtml => $"正在进行文件转换 {p.CompletedCount} / {p.TotalCount} 题",
                 _ => $"正在导入 {p.CompletedCount} / {p.TotalCount} 题"
             };
         });

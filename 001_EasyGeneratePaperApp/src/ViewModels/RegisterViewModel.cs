@@ -206,7 +206,7 @@ public partial class RegisterViewModel : ObservableValidator
         return code switch
         {
             ResultCode.UserAlreadyExists => "该手机号已注册",
-            ResultCode.NumberAlreadyExists => "该工号已被使用",
+            ResultCode.UserNumberAlreadyExists => "该工号已被使用",
             ResultCode.DatabaseError => "数据库访问异常，请稍后重试",
             _ => message ?? "注册失败，请重试"
         };

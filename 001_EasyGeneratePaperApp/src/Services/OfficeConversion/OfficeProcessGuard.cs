@@ -93,6 +93,25 @@ internal sealed class OfficeProcessGuard
         }
     }
 
+    /// <summary>强杀已捕获的 Office 进程（超时/取消时调用）；未捕获或已强杀时不做任何事。</summary>
+    internal void Kill()
+    {
+        lock (_sync)
+        {
+            if (_process is null || _killed) return;
+            try
+            {
+                _process.Kill(entireProcessTree: true);
+                _killed = true;
+                _logger.LogWarning("已强制终止 Office 进程：{ProcessName} PID={Pid}", _processName, _process.Id);
+            }
+            catch (Exception ex) when (ex is Win32Exception or System.InvalidOperationException)
+            {
+                _logger.LogWarning(ex, "强制终止 Office 进程失败（进程可能已退出）：{ProcessName}", _processName);
+            }
+        }
+    }
+
     private HashSet<int> GetProcessIds()
     {
         var set = new HashSet<int>();

@@ -25,7 +25,7 @@ public partial class PdfPreviewControl : System.Windows.Controls.UserControl
 
     public static readonly DependencyProperty FitModeProperty =
         DependencyProperty.Register(nameof(FitMode), typeof(PdfFitMode), typeof(PdfPreviewControl),
-            new PropertyMetadata(PdfFitMode.FitPage));
+            new PropertyMetadata(PdfFitMode.FitPage, OnFitModeChanged));
 
     public static readonly DependencyProperty WidthRatioProperty =
         DependencyProperty.Register(nameof(WidthRatio), typeof(double), typeof(PdfPreviewControl),
@@ -73,6 +73,15 @@ public partial class PdfPreviewControl : System.Windows.Controls.UserControl
         if (d is PdfPreviewControl self)
         {
             _ = self.NavigateAsync(e.NewValue as string);
+        }
+    }
+
+    // 适配模式只在注入 PDF 时生效，切换后重新加载当前文件
+    private static void OnFitModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is PdfPreviewControl self && self._currentFilePath != null)
+        {
+            _ = self.NavigateAsync(self._currentFilePath);
         }
     }
 
