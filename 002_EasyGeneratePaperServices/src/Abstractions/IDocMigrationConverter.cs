@@ -17,7 +17,7 @@ public interface IDocMigrationConverter
 public interface IDocMigrationConversionSession : IAsyncDisposable
 {
     /// <summary>
-    /// 将一小批 .doc 文件转换为 .docx。已删除/转换失败的不包含在返回列表中。
+    /// 将一小批 .doc 文件转换为 .docx，返回转换失败的源文件路径。
     /// </summary>
     Task<IReadOnlyList<string>> ConvertBatchAsync(IReadOnlyList<DocMigrationFile> files, CancellationToken ct = default);
 }

@@ -17,7 +17,7 @@ public interface IDocToDocxConverter
 
     /// <summary>
     /// 批量将 .doc 文件转换为 .docx。
-    /// 已删除/转换失败的文件不包含在返回列表中。
+    /// 返回转换失败的源文件路径（全部成功时为空列表）。
     /// </summary>
     Task<IReadOnlyList<string>> ConvertBatchAsync(IReadOnlyList<DocToDocxFile> files, CancellationToken ct = default);
 }

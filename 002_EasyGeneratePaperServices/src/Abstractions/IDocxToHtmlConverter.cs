@@ -21,7 +21,7 @@ public interface IDocxToHtmlConverter
 
     /// <summary>
     /// 批量将 .docx 文件转换为 html。
-    /// 已删除/转换失败的文件不包含在返回列表中。
+    /// 返回转换失败的源文件路径（全部成功时为空列表）。
     /// </summary>
     /// <param name="files">源目标映射列表。</param>
     /// <param name="ct">取消令牌。</param>
