@@ -668,7 +668,7 @@ public partial class MainWindowViewModel : ViewModelBase,
     /// <summary>
     /// Every PageKey passed to AddMenuItem must have an entry here.
     /// </summary>
-    private static Type GetPageViewModelType(string pageKey) => pageKey switch
+    public static Type GetPageViewModelType(string pageKey) => pageKey switch
     {
         "Home" => typeof(HomePageViewModel),
         "IntelligentPaper" => typeof(IntelligentPaperViewModel),
