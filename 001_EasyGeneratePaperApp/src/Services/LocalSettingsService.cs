@@ -77,14 +77,17 @@ public sealed class LocalSettingsService : ILocalSettingsService
     {
         try
         {
-            // This builds a fresh settings object, so any Values already stored in the file are
-            // dropped when the login is saved.
+            // The Values already stored in the file (the Ocr.* keys) are carried over, so saving the
+            // login keeps them.
             var settings = new LoginCredentialSettings
             {
                 Phone = phone.Trim(),
                 EncryptedPassword = string.IsNullOrEmpty(password)
                     ? null
                     : EncryptPassword(password),
+                Values = File.Exists(_settingsFilePath)
+                    ? JsonSerializer.Deserialize<LoginCredentialSettings>(File.ReadAllText(_settingsFilePath))?.Values
+                    : null,
             };
 
             var json = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
