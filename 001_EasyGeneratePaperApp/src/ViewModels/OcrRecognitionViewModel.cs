@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using EasyGeneratePaper.App.Services;
 using EasyGeneratePaper.App.ViewModels.Base;
 using EasyGeneratePaper.Services.Abstractions;
+using EasyGeneratePaper.Services.Extensions;
 using Microsoft.Extensions.Logging;
 
 namespace EasyGeneratePaper.App.ViewModels;
@@ -30,7 +31,8 @@ public partial class OcrRecognitionViewModel : ViewModelBase
         Title = "OCR 智能识别";
         PaddleToken = localSettings.GetValue(OcrSettingKeys.PaddleToken);
         OwnApiToken = localSettings.GetValue(OcrSettingKeys.OwnApiToken);
-        OwnApiBaseUrl = localSettings.GetValue(OcrSettingKeys.OwnApiBaseUrl);
+        // 未保存过地址时显示注册所用的默认地址，避免保存设置时写入空地址
+        OwnApiBaseUrl = localSettings.GetValue(OcrSettingKeys.OwnApiBaseUrl, new OcrModuleOptions().OwnApiBaseUrl);
     }
 
     /// <summary>待识别文件路径（同时交给源文件预览）。</summary>

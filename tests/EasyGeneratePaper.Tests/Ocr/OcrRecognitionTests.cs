@@ -92,7 +92,7 @@ public class OcrRecognitionTests
         ocr.RetryBaseDelay = TimeSpan.FromMilliseconds(10);
     });
 
-    private static string WritePdf(string folder, int pages)
+    internal static string WritePdf(string folder, int pages)
     {
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
