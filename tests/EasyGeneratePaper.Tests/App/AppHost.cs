@@ -34,7 +34,12 @@ public sealed class AppHost : IDisposable
     {
         Provider.Dispose();
         SqliteConnection.ClearAllPools();
-        Directory.Delete(Root, true);
+        // LoginViewModel's login log report runs unawaited and may still open the database here.
+        for (var i = 0; ; i++)
+        {
+            try { Directory.Delete(Root, true); return; }
+            catch (IOException) when (i < 20) { Thread.Sleep(100); }
+        }
     }
 
     /// <summary>
