@@ -15,9 +15,9 @@ internal abstract class OfficeConverterBase(OfficeEngineFactory factory, ILogger
     /// <summary>Word SaveAs2 格式：16=wdFormatDocumentDefault（.docx）。</summary>
     protected const int WdFormatDocx = 16;
 
-    /// <summary>只读检测本机是否有 Word 或 WPS，不启动任何进程。</summary>
+    /// <summary>在线程池上只读检测本机是否有 Word 或 WPS，不启动任何进程。</summary>
     public Task<bool> CheckAvailabilityAsync(CancellationToken ct = default)
-        => Task.FromResult(factory.Detect() != OfficeEngineKind.None);
+        => Task.Run(() => factory.Detect() != OfficeEngineKind.None, ct);
 
     /// <summary>用一个临时引擎转换单个文件；没有可用引擎或转换失败时抛出。</summary>
     protected async Task ConvertOneAsync(string sourcePath, string targetPath, int fileFormat, CancellationToken ct, OfficeConvertOptions? options = null)
