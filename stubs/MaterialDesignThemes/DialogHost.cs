@@ -1,5 +1,6 @@
 // Stand-in for MaterialDesignThemes.Wpf.DialogHost: a ContentControl that, found by its Identifier,
-// shows a dialog's content over its own content (through the adorner layer) until Close is called.
+// shows a dialog's content over its own content (through the adorner layer) until Close is called;
+// while a dialog is open the host's content is disabled, so focus and keys reach only the dialog.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -47,6 +48,7 @@ public class DialogHost : ContentControl
         host._dialog = new DialogAdorner(host, content);
         host._closed = new TaskCompletionSource<object?>();
         layer.Add(host._dialog);
+        SetContentEnabled(host, false);
         return host._closed.Task;
     }
 
@@ -64,7 +66,16 @@ public class DialogHost : ContentControl
 
         AdornerLayer.GetAdornerLayer(host)?.Remove(host._dialog);
         host._dialog = null;
+        SetContentEnabled(host, true);
         host._closed!.TrySetResult(null);
+    }
+
+    private static void SetContentEnabled(DialogHost host, bool enabled)
+    {
+        if (host.Content is UIElement content)
+        {
+            content.IsEnabled = enabled;
+        }
     }
 
     private static DialogHost FindHost(object identifier) =>
