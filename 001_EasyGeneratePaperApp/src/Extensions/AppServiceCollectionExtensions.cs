@@ -65,14 +65,14 @@ public static class AppServiceCollectionExtensions
         services.AddSingleton<IDocMigrationConverter, DocMigrationConverter>();
         services.AddSingleton<IDocxToPdfConverter, DocxToPdfConverter>();
 
-        // 页面 ViewModel 保存页面状态，均为单例
-        services.AddSingleton<HomePageViewModel>();
+        // 首页与题目审核每次进入都重新加载当前数据；其余页面 ViewModel 保存页面状态，为单例
+        services.AddTransient<HomePageViewModel>();
         services.AddSingleton<IntelligentPaperViewModel>();
         services.AddSingleton<ManualPaperViewModel>();
         services.AddSingleton<PaperHistoryViewModel>();
         services.AddSingleton<QuestionImportViewModel>();
         services.AddSingleton<QuestionDuplicateCheckViewModel>();
-        services.AddSingleton<QuestionAuditViewModel>();
+        services.AddTransient<QuestionAuditViewModel>();
         services.AddSingleton<QuestionCorrectionViewModel>();
         services.AddSingleton<OcrRecognitionViewModel>();
         services.AddSingleton<AutoAddIdentifierViewModel>();

@@ -22,7 +22,7 @@ public sealed class NavigationService(IServiceProvider serviceProvider) : INavig
             throw new InvalidOperationException($"未注册的页面键: {pageKey}");
         }
 
-        // 页面 ViewModel 为单例，再次进入同一页面时保留其状态
+        // 单例页面再次进入时保留其状态；瞬态页面（首页、题目审核）每次进入都是新的实例
         var viewModel = (ObservableObject)serviceProvider.GetRequiredService(viewModelType);
         WeakReferenceMessenger.Default.Send(new NavigationMessage(viewModel));
     }

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using EasyGeneratePaper.App.Extensions;
 using EasyGeneratePaper.App.Services;
+using EasyGeneratePaper.App.ViewModels;
 using EasyGeneratePaper.Services.Extensions;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +30,16 @@ public sealed class AppHost : IDisposable
     }
 
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
+
+    /// <summary>Opens a page as the main window's menu does; returns the view model it shows.</summary>
+    public T Visit<T>(string pageKey)
+    {
+        var main = Get<MainWindowViewModel>();
+        var navigation = Get<INavigationService>();
+        navigation.RegisterPage(pageKey, MainWindowViewModel.GetPageViewModelType(pageKey));
+        navigation.NavigateTo(pageKey);
+        return (T)(object)main.CurrentPage!;
+    }
 
     public void Dispose()
     {

@@ -30,7 +30,7 @@ public sealed class NavigationTests : IDisposable
         foreach (var (item, breadcrumb) in pages)
         {
             navigation.NavigateTo(item.PageKey);
-            Assert.Same(_host.Provider.GetService(MainWindowViewModel.GetPageViewModelType(item.PageKey)), main.CurrentPage);
+            Assert.IsType(MainWindowViewModel.GetPageViewModelType(item.PageKey), main.CurrentPage);
             Assert.Equal(breadcrumb, main.Breadcrumb);
             Assert.True(item.IsSelected);
         }

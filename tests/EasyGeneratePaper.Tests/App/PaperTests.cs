@@ -51,7 +51,7 @@ public sealed class PaperTests : IDisposable
     }
 
     [Fact]
-    public async Task Home_ShowsCountsOfStoredQuestionsPointsAndPapers()
+    public async Task Home_ShowsCountsOfStoredQuestionsPointsAndPapers_CurrentOnEachVisit()
     {
         var bank = await BankAsync();
         await bank.StorePaperAsync("上周测验", bank.Id(0));
@@ -61,10 +61,14 @@ public sealed class PaperTests : IDisposable
         lastWeek.CreateTime = DateTime.Today.AddDays(-7);
         await history.UpdateAsync(lastWeek);
 
-        var home = _host.Get<HomePageViewModel>();
+        var home = _host.Visit<HomePageViewModel>("Home");
         await home.InitializeAsync();
-
         Assert.Equal((5, 3, 2, 1), (home.QuestionCount, home.KnowledgePointCount, home.PaperCount, home.TodayPaperCount));
+
+        await bank.StorePaperAsync("课后练习", bank.Id(2));
+        home = _host.Visit<HomePageViewModel>("Home");
+        await home.InitializeAsync();
+        Assert.Equal((5, 3, 3, 2), (home.QuestionCount, home.KnowledgePointCount, home.PaperCount, home.TodayPaperCount));
     }
 
     [Fact]

@@ -78,12 +78,12 @@ public sealed class QuestionBankPagesTests : IDisposable
     }
 
     [Fact]
-    public async Task Audit_CheckedQuestionWithPointTypeAndOrigin_GoesIntoTheBank()
+    public async Task Audit_CheckedQuestionWithPointTypeAndOrigin_GoesIntoTheBank_NextVisitShowsNewOnes()
     {
         var (type, origin, point) = await SeedParametersAsync();
         await AddCheckedQuestionAsync(1, "第一题");
         await AddCheckedQuestionAsync(2, "第二题");
-        var vm = Get<QuestionAuditViewModel>();
+        var vm = _host.Visit<QuestionAuditViewModel>("QuestionAudit");
 
         await vm.InitializeAsync();
         Assert.Equal(2, vm.TotalCount);
@@ -98,6 +98,11 @@ public sealed class QuestionBankPagesTests : IDisposable
         var source = Assert.Single(await Get<IRepository<TestQuestionContentSource>>().GetListAsync());
         Assert.Equal((1L, type.Id, origin.Id, 6d), (source.TestQuestionId, source.TestQuestionType, source.TestQuestionOrgin, source.DifficultyValue));
         Assert.Contains(await Get<IRepository<TestQuestionAudited>>().GetListAsync(), a => a.TestQuestionId == 1 && a.TestPointId == point.Id);
+
+        await AddCheckedQuestionAsync(3, "第三题");
+        vm = _host.Visit<QuestionAuditViewModel>("QuestionAudit");
+        await vm.InitializeAsync();
+        Assert.Equal(2, vm.TotalCount);
     }
 
     [Fact]
