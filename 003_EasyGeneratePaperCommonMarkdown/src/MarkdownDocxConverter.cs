@@ -258,6 +258,10 @@ public static class MarkdownDocxConverter
         foreach (Run run in body.Descendants<Run>().ToList())
         {
             ReplacePlaceholderInRun(run, formulas, report);
+        }
+        // 公式替换会拆出新的 Run，图片占位须在拆分后的 Run 上替换
+        foreach (Run run in body.Descendants<Run>().ToList())
+        {
             ReplaceImagePlaceholderInRun(run, mainPart, images, report);
         }
 

@@ -52,12 +52,12 @@ public sealed class MarkdownDocxConverterTests : IDisposable
 
             ![图](data:image/png;base64,{{Png4x3}})
 
-            ![网图](http://127.0.0.1:{{port}}/a.webp)
+            ![网图](http://127.0.0.1:{{port}}/a.webp) 即 $y$
             """);
 
         var report = await MarkdownDocxConverter.ConvertAsync(md, docx);
 
-        Assert.Equal((3, 3, 0), (report.MathTotal, report.MathOk, report.MathFailed));
+        Assert.Equal((4, 4, 0), (report.MathTotal, report.MathOk, report.MathFailed));
         Assert.Equal(@"\foo", Assert.Single(report.UnknownCommands));
         Assert.Equal((1, 0), (report.ImagesInlined, report.ImagesFailed));
 
@@ -65,7 +65,7 @@ public sealed class MarkdownDocxConverterTests : IDisposable
         var main = doc.MainDocumentPart!;
         var body = main.Document!.Body!;
         var maths = body.Descendants<M.OfficeMath>().ToList();
-        Assert.Equal(3, maths.Count);
+        Assert.Equal(4, maths.Count);
         Assert.Single(maths[0].Descendants<M.Fraction>());
         Assert.Single(maths[0].Descendants<M.Radical>());
         Assert.Equal(2, body.Descendants<M.EquationArray>().Single().Elements<M.Base>().Count());
