@@ -67,7 +67,7 @@ public sealed class DelimiterNode : MathNode
     public DelimiterNode() { }
     /// <summary>
     /// An empty Open or Close string means that side has no delimiter; with both empty, the emitted
-    /// delimiter carries no properties at all.
+    /// delimiter draws no character at all.
     /// </summary>
     public string Open { get; set; } = "";
     public string Close { get; set; } = "";

@@ -97,14 +97,11 @@ public static partial class OmmlBuilder
 
     private static OpenXmlElement EmitDelimiter(DelimiterNode d)
     {
-        // OMML 里定界符放在 <m:dPr> 中（若没有定界符，就完全省略）。
+        // OMML 里定界符放在 <m:dPr> 中（两侧都没有定界符时也写出空字符）。
         var del = new Delimiter();
-        // Both characters are written, an empty one included, so a delimiter with only one side
-        // stays one-sided (an omitted begChr/endChr shows as "(" / ")" in Word).
-        if (!string.IsNullOrEmpty(d.Open) || !string.IsNullOrEmpty(d.Close))
-        {
-            del.Append(new DelimiterProperties(new BeginChar { Val = d.Open }, new EndChar { Val = d.Close }));
-        }
+        // Both characters are written, an empty one included, so a delimiter with one side or none
+        // stays so (an omitted begChr/endChr shows as "(" / ")" in Word).
+        del.Append(new DelimiterProperties(new BeginChar { Val = d.Open }, new EndChar { Val = d.Close }));
         var inner = new Base();
         inner.Append(Emit(d.Content));
         del.Append(inner);

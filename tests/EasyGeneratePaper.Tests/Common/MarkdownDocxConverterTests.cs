@@ -88,6 +88,7 @@ public sealed class MarkdownDocxConverterTests : IDisposable
     [InlineData(@"\begin{bmatrix} 1 & 2 \\ 3 & 4 \end{bmatrix}", "[", "]", 2)]
     [InlineData(@"\begin{pmatrix} 1 & 2 \\ 3 & 4 \end{pmatrix}", "(", ")", 2)]
     [InlineData(@"\left\{ x \right.", "{", "", 0)]
+    [InlineData(@"\left. x \right.", "", "", 0)]
     public void LatexToOmml_KeepsRowsAndDelimiters(string latex, string open, string close, int rows)
     {
         var math = OmmlBuilder.BuildInline(new LatexParser(latex).Parse());
