@@ -105,6 +105,7 @@ public sealed class LatexParser
                     {
                         Flush();
                         string env = ReadGroupRaw();
+                        if (env == "array") ReadGroupRaw();   // 列格式 {cc} 不是内容
                         var rows = ParseRows(env);
                         nodes.Add(new EquationArrayNode { Rows = rows, OpenDelim = env switch { "cases" => "{", "bmatrix" => "[", "pmatrix" => "(", _ => "" } });
                         continue;
@@ -112,15 +113,14 @@ public sealed class LatexParser
                     case "text": case "mbox": case "hbox": case "textrm": case "mathrm": case "mathbf":
                         Flush();
                         // The argument is parsed as math and then flattened to a string, so braces
-                        // and symbol commands inside \text still apply; nodes other than text,
-                        // literal, fraction and radical are dropped.
+                        // and symbol commands inside \text still apply; scripts are kept as _ / ^ text,
+                        // nodes other than text, literal, fraction, radical and script are dropped.
                         nodes.Add(new LiteralNode { Text = Flatten(ParseArg()) });
                         continue;
                     case "textcircled":
                         Flush();
-                        // The circled argument is discarded and only the ring symbol is emitted.
-                        ParseArg();
-                        buf.Append('○');
+                        // A number 0-20 becomes its circled digit; any other argument gives the bare ring.
+                        buf.Append(int.TryParse(Flatten(ParseArg()), out int circled) && circled is >= 0 and <= 20 ? "⓪①②③④⑤⑥⑦⑧⑨⑩⑪⑫⑬⑭⑮⑯⑰⑱⑲⑳"[circled] : '○');
                         continue;
                     case "notag": case "nonumber":
                         continue;
@@ -371,6 +371,11 @@ public sealed class LatexParser
                 case LiteralNode l: b.Append(l.Text); break;
                 case FractionNode f: b.Append('(').Append(Flatten(f.Numerator)).Append(")/(").Append(Flatten(f.Denominator)).Append(')'); break;
                 case RadicalNode r: b.Append("√(").Append(Flatten(r.Radicand)).Append(')'); break;
+                case ScriptNode s:
+                    b.Append(Flatten(s.Base));
+                    if (s.Sub is { Count: > 0 }) b.Append('_').Append(Flatten(s.Sub));
+                    if (s.Sup is { Count: > 0 }) b.Append('^').Append(Flatten(s.Sup));
+                    break;
             }
         }
         return b.ToString();

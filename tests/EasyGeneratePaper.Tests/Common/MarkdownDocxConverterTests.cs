@@ -99,6 +99,14 @@ public sealed class MarkdownDocxConverterTests : IDisposable
         Assert.Equal(rows, math.Descendants<M.EquationArray>().SingleOrDefault()?.Elements<M.Base>().Count() ?? 0);
     }
 
+    /// <summary>An array's column spec is no content; scripts in a roman group and circled numbers keep their text.</summary>
+    [Theory]
+    [InlineData(@"\begin{array}{cc}1&2\end{array}", "1 2")]
+    [InlineData(@"\mathrm{H_2O}", "H_2O")]
+    [InlineData(@"\textcircled{1}", "①")]
+    public void LatexToOmml_KeepsText(string latex, string text) =>
+        Assert.Equal(text, OmmlBuilder.BuildInline(new LatexParser(latex).Parse()).InnerText);
+
     private static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
