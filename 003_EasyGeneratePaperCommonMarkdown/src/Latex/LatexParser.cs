@@ -240,10 +240,10 @@ public sealed class LatexParser
         _pos++;                                   // 跳过反斜杠
         if (_pos >= _src.Length) return "";
         char c = _src[_pos];
-        if (char.IsLetter(c))
+        if (char.IsAsciiLetter(c))
         {
             int start = _pos;
-            while (_pos < _src.Length && char.IsLetter(_src[_pos])) _pos++;
+            while (_pos < _src.Length && char.IsAsciiLetter(_src[_pos])) _pos++;
             return _src[start.._pos];
         }
         // A non-letter command is exactly one character, so "\\" returns "\" and "\," returns ",".
