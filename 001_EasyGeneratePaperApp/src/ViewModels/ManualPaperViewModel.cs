@@ -405,8 +405,10 @@ public partial class ManualPaperViewModel : ViewModelBase
             _basketIds.Remove(question.TestQuestionId);
             question.IsInBasket = false;
 
-            // The basket may hold a different instance than the one toggled (e.g. after a new
-            // search), so it is matched by id rather than by reference.
+            // The basket and the result list may hold different instances than the one toggled
+            // (e.g. after a new search), so they are matched by id rather than by reference.
+            foreach (var item in Items.Where(i => i.TestQuestionId == question.TestQuestionId))
+                item.IsInBasket = false;
             var basketItem = BasketItems.FirstOrDefault(b => b.TestQuestionId == question.TestQuestionId);
             if (basketItem is not null) BasketItems.Remove(basketItem);
         }

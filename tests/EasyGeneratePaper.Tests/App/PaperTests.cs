@@ -89,9 +89,13 @@ public sealed class PaperTests : IDisposable
         Assert.Equal([("填空题", 1), ("选择题", 2)], manual.BasketTypeStats.Select(s => (s.TypeName, s.Count)));
         Assert.Equal("5.7", manual.BasketAverageDifficultyText);
 
+        // A new search brings the basket's questions back as new instances; removing one from the
+        // basket panel also resets its button in the results.
+        await SearchAsync(manual, bank.Choice);
         var removed = manual.BasketItems[0];
         manual.ToggleBasketCommand.Execute(removed);
         Assert.False(removed.IsInBasket);
+        Assert.False(manual.Items.Single(q => q.TestQuestionId == removed.TestQuestionId).IsInBasket);
         Assert.Equal([("填空题", 1), ("选择题", 1)], manual.BasketTypeStats.Select(s => (s.TypeName, s.Count)));
         Assert.Equal(2, manual.BasketTotalCount);
     }
