@@ -144,7 +144,7 @@ public partial class ManualPaperViewModel : ViewModelBase
 
     /// <summary>
     /// 加载考点树及字典数据，由主窗体在导航到本页时调用。
-    /// 幂等：_initialized 保证只加载一次。
+    /// 幂等：_initialized 保证只加载一次（考点树加载失败时除外，下次进入重新加载）。
     /// </summary>
     public async Task InitializeAsync()
     {
@@ -176,6 +176,9 @@ public partial class ManualPaperViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "加载考点树失败");
+            // Cleared so the next visit to the page loads the tree again.
+            _initialized = false;
+            ShowMessage("加载考点树失败，请重试。", MessageKind.Error, "错误");
         }
     }
 
