@@ -267,13 +267,21 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
         try
         {
             var info = await _correctionService.GetInfoAsync(item.TestQuestionId).ConfigureAwait(true);
+            // The selection changed while this request was awaiting; the newer request sets the info.
+            if (!ReferenceEquals(item, SelectedItem))
+            {
+                return;
+            }
 
             QuestionInfo = info;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "加载题目信息失败：TestQuestionId={Id}", item.TestQuestionId);
-            QuestionInfo = null;
+            if (ReferenceEquals(item, SelectedItem))
+            {
+                QuestionInfo = null;
+            }
         }
     }
 
@@ -578,8 +586,7 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
         RefreshCommand.NotifyCanExecuteChanged();
 
         // Fire-and-forget: both loaders catch and log their own exceptions, so the discarded tasks
-        // never fault unobserved. LoadInfoAsync has no sequence guard, so with quick switching an
-        // older info result can arrive after a newer one.
+        // never fault unobserved. Both drop a result that arrives after the selection has changed.
         _ = LoadHtmlAsync();
         _ = LoadInfoAsync();
     }
