@@ -264,6 +264,9 @@ namespace EasyGeneratePaper.App.ViewModels
         {
             if (SelectedItem is null)
             {
+                // A cleared selection also bumps the sequence, so a load still running for the
+                // previous item is dropped.
+                _htmlLoadSeq++;
                 QuestionHtmlPath = null;
                 AnswerHtmlPath = null;
                 return;

@@ -216,6 +216,9 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
         var item = SelectedItem;
         if (item == null)
         {
+            // A cleared selection also bumps the counter, so a load still running for the
+            // previous item is dropped.
+            _htmlLoadSeq++;
             QuestionHtmlPath = null;
             AnswerHtmlPath = null;
             return;
