@@ -91,8 +91,9 @@ public partial class PdfPreviewControl : System.Windows.Controls.UserControl
     /// </summary>
     public async Task NavigateAsync(string? filePath)
     {
-        // The path and pending state are reset before any await, so a slower earlier call cannot
-        // inject its data once a newer path has been set.
+        // The path and pending state are reset before any await, and the path is checked again
+        // after the read, so a slower earlier call cannot inject its data once a newer path has
+        // been set.
         _currentFilePath = filePath;
         _pendingNavigate = false;
         _pendingPdfBase64 = null;
@@ -111,6 +112,9 @@ public partial class PdfPreviewControl : System.Windows.Controls.UserControl
                 var pdfBytes = File.ReadAllBytes(filePath);
                 return Convert.ToBase64String(pdfBytes);
             }).ConfigureAwait(true);
+
+            // A newer call set another path while this file was being read; that call loads its own.
+            if (filePath != _currentFilePath) return;
 
             // Kept in a field because the data is injected only later, from OnLoadingStateChanged,
             // once the viewer page reports it has finished loading.
