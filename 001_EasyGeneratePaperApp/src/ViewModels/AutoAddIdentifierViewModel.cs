@@ -88,6 +88,7 @@ public partial class AutoAddIdentifierViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(HasFile))]
     private void RemoveFile()
     {
+        if (IsProcessing) return;
         SetSelectedFile(null);
     }
 
