@@ -368,10 +368,20 @@ internal sealed class WpsComEngine(string progId, string processName, ILogger lo
             cancellationRegistration.Dispose();
             timeoutSource?.Dispose();
 
-            // Still set only when an exception left the document open. It is released without
-            // Close because the process may already be dead.
+            // Still set only when an exception left the document open. It is closed so the
+            // running process lets go of the source file; if the process is already dead, Close
+            // throws and the document is only released.
             if (document != null)
             {
+                try
+                {
+                    document.Close(false);
+                }
+                catch (Exception ex)
+                {
+                    logger.LogWarning(ex, "关闭文档失败（可忽略）");
+                }
+
                 ReleaseComObject(document);
             }
         }
