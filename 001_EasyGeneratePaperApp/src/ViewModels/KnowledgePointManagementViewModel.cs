@@ -286,9 +286,10 @@ public partial class KnowledgePointManagementViewModel : ViewModelBase
             // the name can be corrected.
             IsDialogOpen = false;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // 重名或业务异常：保留对话框便于修正。
+            _logger.LogError(ex, "保存考点失败");
         }
     }
 
@@ -328,8 +329,9 @@ public partial class KnowledgePointManagementViewModel : ViewModelBase
             if (TryLocateSibling(Nodes, nodeToDelete, out var siblings, out var index))
                 siblings!.RemoveAt(index);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _logger.LogError(ex, "删除考点失败");
         }
         finally
         {
@@ -372,8 +374,9 @@ public partial class KnowledgePointManagementViewModel : ViewModelBase
                     siblings.Move(index, target);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _logger.LogError(ex, "调整考点顺序失败");
         }
     }
 
