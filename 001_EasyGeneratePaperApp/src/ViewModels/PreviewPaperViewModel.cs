@@ -131,6 +131,10 @@ public sealed partial class PreviewPaperViewModel : ViewModelBase
             // still load.
             foreach (var card in QuestionCards)
                 await LoadCardHtmlAsync(card);
+            // The view clears the card loading flag when a card has rendered its HTML; a card with
+            // no HTML never renders, so with none at all it is cleared here.
+            if (QuestionCards.All(c => c.QuestionHtmlPath is null))
+                IsCardsLoading = false;
 
             // The preview is rendered only after every card has tried to load its HTML.
             await RenderRightSideAsync();

@@ -27,7 +27,7 @@ public partial class PreviewPaperWindow : Window
             Ioc.Default, questions, isAutoPaper, generateWay ?? string.Empty);
         DataContext = _viewModel;
 
-        // 题目卡片渲染完成即隐藏加载层（视图模型在有卡片时不清除该标记）
+        // 题目卡片渲染完成即隐藏加载层（视图模型仅在没有卡片或卡片均无 HTML 时清除该标记）
         AddHandler(PreviewQuestionCard.CardRenderedEvent, new RoutedEventHandler((_, _) => _viewModel.IsCardsLoading = false));
         Closed += (_, _) => _viewModel.Cleanup();
     }

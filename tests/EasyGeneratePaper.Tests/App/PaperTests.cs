@@ -138,6 +138,9 @@ public sealed class PaperTests : IDisposable
         Assert.Equal(Enumerable.Range(0, 5).Select(bank.Id), preview.QuestionCards.Select(c => c.TestQuestionId));
         Assert.Null(preview.PreviewPdfPath);
         Assert.Equal("试卷预览生成失败，请重试。", preview.MessageText);
+        // No card has HTML to render either, so nothing in the view would hide the cards' loading layer.
+        Assert.All(preview.QuestionCards, c => Assert.Null(c.QuestionHtmlPath));
+        Assert.False(preview.IsCardsLoading);
         await preview.MoveDownCommand.ExecuteAsync(preview.QuestionCards[0]);
         preview.PaperName = " 函数单元测验 ";
         _picked.Folder = Directory.CreateDirectory(Path.Combine(_host.Root, "导出")).FullName;
