@@ -69,11 +69,12 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         }
         Directory.CreateDirectory(request.OutputDirectory);
 
-        // PaperName is inserted into the file names unsanitized, so characters that are invalid in
-        // file names make these paths fail.
-        var paperPath = Path.Combine(request.OutputDirectory, $"{request.PaperName}-试卷.docx");
-        var answerPath = Path.Combine(request.OutputDirectory, $"{request.PaperName}-答案.docx");
-        var commentPath = Path.Combine(request.OutputDirectory, $"{request.PaperName}-讲评卷.docx");
+        // Characters that are invalid in file names (a slash, a colon, …) become underscores, so
+        // the three files always land in OutputDirectory itself.
+        var fileName = string.Join("_", request.PaperName.Split(Path.GetInvalidFileNameChars()));
+        var paperPath = Path.Combine(request.OutputDirectory, $"{fileName}-试卷.docx");
+        var answerPath = Path.Combine(request.OutputDirectory, $"{fileName}-答案.docx");
+        var commentPath = Path.Combine(request.OutputDirectory, $"{fileName}-讲评卷.docx");
 
         // 讲评卷信息块（docs/方案/01 §8.5.3）：一次查全部题目元信息；查询失败降级为空（缺失时 AppendMetadataBlock 跳过信息块）
         var metadata = await GetMetadataAsync(request.Items, ct);

@@ -50,8 +50,8 @@ public sealed class PaperExportFinalizeService : IPaperExportFinalizeService
             ? Path.Combine(AppContext.BaseDirectory, "PaperDoc")
             : request.BackupRootDirectory;
         // The trimmed paper name becomes a folder name, so two papers with the same name share one
-        // folder.
-        var paperBackupDir = Path.Combine(rootDir, request.PaperName.Trim());
+        // folder; characters invalid in file names become underscores, as in the exported files.
+        var paperBackupDir = Path.Combine(rootDir, string.Join("_", request.PaperName.Trim().Split(Path.GetInvalidFileNameChars())));
         Directory.CreateDirectory(paperBackupDir);
 
         CopyToBackup(request.PaperDocxPath, paperBackupDir);

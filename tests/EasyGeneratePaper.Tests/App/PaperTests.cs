@@ -166,6 +166,25 @@ public sealed class PaperTests : IDisposable
     }
 
     [Fact]
+    public async Task Export_NameWithASlash_WritesTheFilesIntoThePickedFolder()
+    {
+        var bank = await BankAsync();
+        var manual = await ManualAsync();
+        await SearchAsync(manual, bank.Blank);
+        manual.ToggleBasketCommand.Execute(manual.Items[0]);
+        var preview = await PreviewAsync(manual.BasketItems.ToList(), isAutoPaper: false);
+        preview.PaperName = "高一/期中";
+        _picked.Folder = _host.Root;
+
+        await preview.ExportCommand.ExecuteAsync(null);
+        preview.Cleanup();
+
+        Assert.Equal("导出成功", preview.MessageTitle);
+        Directory.Delete(Path.Combine(AppContext.BaseDirectory, "PaperDoc", "高一_期中"), true);
+        Assert.StartsWith("高一/期中", PaperBank.ReadDocx(Path.Combine(_host.Root, "高一_期中-试卷.docx")));
+    }
+
+    [Fact]
     public async Task History_SearchesByName_Pages_ReopensPaperWithoutRecordingIt()
     {
         var bank = await BankAsync();
