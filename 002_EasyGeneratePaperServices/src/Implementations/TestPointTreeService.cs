@@ -223,7 +223,12 @@ public class TestPointTreeService : ITestPointTreeService
             .ToDictionary(g => g.Key, g => g.Max(n => n.SortOrder) + 1);
 
         var toInsert = new List<TestPointTree>();
-        var childIndex = new Dictionary<long, Dictionary<string, TestPointTree>>();
+        // Seeded with the stored nodes, so a level already stored under the same parent is reused;
+        // of stored siblings with the same name, the first in tree order is taken.
+        var childIndex = all.GroupBy(n => n.ParentId).ToDictionary(
+            g => g.Key,
+            g => g.OrderBy(n => n.SortOrder).ThenBy(n => n.Id).DistinctBy(n => n.NodeText)
+                .ToDictionary(n => n.NodeText, StringComparer.Ordinal));
         var seenPaths = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var path in paths)
@@ -256,9 +261,8 @@ public class TestPointTreeService : ITestPointTreeService
                 var grade = depth + 1;
 
                 TestPointTree? existing = null;
-                // childIndex holds only nodes created during this import; it is never seeded from
-                // the existing rows. A level whose name is already stored under the same parent is
-                // inserted again as a new sibling rather than reused.
+                // A level whose name is already under the same parent, stored or created earlier in
+                // this import, is reused rather than inserted again.
                 if (childIndex.TryGetValue(parentId, out var childNodes))
                     childNodes.TryGetValue(name, out existing);
 

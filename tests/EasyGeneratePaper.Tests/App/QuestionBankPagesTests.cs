@@ -177,6 +177,26 @@ public sealed class QuestionBankPagesTests : IDisposable
     }
 
     [Fact]
+    public async Task KnowledgePoints_ImportUnderAStoredPoint_ReusesIt()
+    {
+        var vm = Get<KnowledgePointManagementViewModel>();
+        await vm.LoadCommand.ExecuteAsync(null);
+        await AddNodeAsync(vm, vm.AddRootCommand, "函数");
+        _picks.Path = Path.Combine(_host.Root, "考点.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            book.AddWorksheet("考点").Cell(1, 1).InsertData(new[] { new[] { "一级考点", "二级考点" }, ["函数", "二次函数"] });
+            book.SaveAs(_picks.Path);
+        }
+        vm.OpenImportDialogCommand.Execute(null);
+        await vm.SelectImportFileCommand.ExecuteAsync(null);
+        await vm.ImportDataCommand.ExecuteAsync(null);
+
+        Assert.Equal("导入成功：共计新增 1 个父子考点.", vm.ImportSummary);
+        Assert.Equal("二次函数", Assert.Single(Assert.Single(vm.Nodes).Children).NodeText);
+    }
+
+    [Fact]
     public async Task QuestionParameters_AddRenameReorderDisableAndEnable_TypesAndOrigins()
     {
         var vm = Get<QuestionParameterSettingsViewModel>();
