@@ -109,8 +109,8 @@ public sealed class QuestionAuditService : IQuestionAuditService
         try
         {
             // The bank insert, the test point rows and the removal of the pending row commit
-            // together or not at all.
-            await _db.Ado.UseTranAsync(async () =>
+            // together or not at all; a failure comes back in the result and is rethrown here.
+            var tran = await _db.Ado.UseTranAsync(async () =>
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -161,6 +161,10 @@ public sealed class QuestionAuditService : IQuestionAuditService
                     .Where(x => x.TestQuestionId == submission.TestQuestionId)
                     .ExecuteCommandAsync();
             });
+            if (!tran.IsSuccess)
+            {
+                throw tran.ErrorException ?? new InvalidOperationException("题目入库事务失败");
+            }
 
             _logger.LogInformation(
                 "题目入库成功：TestQuestionId={TestQuestionId}, 考点数={PointCount}, 题型={TypeId}, 来源={OrginId}, 难度={Difficulty}",

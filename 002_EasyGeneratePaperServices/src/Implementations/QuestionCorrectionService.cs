@@ -190,7 +190,7 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
     {
         try
         {
-            await _db.Ado.UseTranAsync(async () =>
+            var tran = await _db.Ado.UseTranAsync(async () =>
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -204,8 +204,8 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
                     .Where(x => x.TestQuestionId == testQuestionId)
                     .FirstAsync();
 
-                // Throwing here rolls back the transaction and is logged and rethrown by the outer
-                // catch.
+                // Throwing here rolls back the transaction; the failed result is rethrown below and
+                // logged and rethrown by the outer catch.
                 if (source is null)
                 {
                     throw new InvalidOperationException($"题目不存在：{testQuestionId}");
@@ -232,6 +232,10 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
                     .Where(x => x.TestQuestionId == testQuestionId)
                     .ExecuteCommandAsync();
             });
+            if (!tran.IsSuccess)
+            {
+                throw tran.ErrorException ?? new InvalidOperationException("撤销审核事务失败");
+            }
 
             _logger.LogInformation(
                 "撤销审核成功：TestQuestionId={TestQuestionId}",
@@ -267,7 +271,7 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
 
         try
         {
-            await _db.Ado.UseTranAsync(async () =>
+            var tran = await _db.Ado.UseTranAsync(async () =>
             {
                 ct.ThrowIfCancellationRequested();
 
@@ -279,6 +283,10 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
                     .Where(x => x.TestQuestionId == testQuestionId)
                     .ExecuteCommandAsync();
             });
+            if (!tran.IsSuccess)
+            {
+                throw tran.ErrorException ?? new InvalidOperationException("删除题目事务失败");
+            }
 
             _logger.LogInformation(
                 "删除题目成功：TestQuestionId={TestQuestionId}",
