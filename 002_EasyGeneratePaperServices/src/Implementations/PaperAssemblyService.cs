@@ -45,9 +45,9 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     {
         ArgumentNullException.ThrowIfNull(items);
         ArgumentException.ThrowIfNullOrWhiteSpace(outputPath);
-        // The null-forgiving operator assumes outputPath has a directory part; a bare file name
-        // yields an empty directory, and CreateDirectory rejects it.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+        // The full path always has a directory part, so a bare file name creates (or finds) the
+        // current directory.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
 
         AssembleDocx(items, outputPath, AssemblyKind.Paper, paperName, null, ct);
         return Task.FromResult(outputPath);
