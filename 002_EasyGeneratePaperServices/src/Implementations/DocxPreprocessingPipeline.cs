@@ -53,14 +53,23 @@ public sealed class DocxPreprocessingPipeline : IDocxPreprocessingPipeline
         // Every edit goes to this copy.
         File.Copy(sourceDocxPath, tempPath, overwrite: true);
 
-        using (var document = WordprocessingDocument.Open(tempPath, isEditable: true))
+        try
         {
-            // Each processor sees the changes made by the ones before it, because they all work on
-            // the same open document.
-            foreach (var processor in needed)
-                processor.Process(document, _logger);
+            using (var document = WordprocessingDocument.Open(tempPath, isEditable: true))
+            {
+                // Each processor sees the changes made by the ones before it, because they all work
+                // on the same open document.
+                foreach (var processor in needed)
+                    processor.Process(document, _logger);
 
-            document.Save();
+                document.Save();
+            }
+        }
+        catch
+        {
+            // The caller never gets the copy's path on failure, so the copy is removed here.
+            File.Delete(tempPath);
+            throw;
         }
 
         return new DocxPreprocessResult(tempPath, true, tempPath, _logger);
