@@ -23,6 +23,7 @@ public class TestPointTreeService : ITestPointTreeService
     // 考点树读多写少：缓存完整树，查询直接走内存。
     // 任何写操作调用 InvalidateTreeCache 让下次查询重建。
     private List<TestPointTreeNodeDto>? _treeCache;
+    private int _treeCacheVersion;
     private readonly object _treeCacheLock = new();
 
     public TestPointTreeService(
@@ -39,11 +40,13 @@ public class TestPointTreeService : ITestPointTreeService
 
     public async Task<List<TestPointTreeNodeDto>> GetTreeAsync()
     {
+        int version;
         lock (_treeCacheLock)
         {
             // Callers always receive a deep copy, so editing a returned node cannot change the
             // cached tree.
             if (_treeCache is not null) return CloneTree(_treeCache);
+            version = _treeCacheVersion;
         }
 
         // The tree is built outside the lock, so concurrent callers on a cold cache may each build
@@ -52,9 +55,9 @@ public class TestPointTreeService : ITestPointTreeService
 
         lock (_treeCacheLock)
         {
-            _treeCache = tree;
-            // A write that invalidates the cache while this build is in progress can be
-            // overwritten here by a tree read before that write.
+            // A write that invalidated the cache while this build was in progress bumped the
+            // version, so a tree read before that write is returned but not cached.
+            if (version == _treeCacheVersion) _treeCache = tree;
             return CloneTree(tree);
         }
     }
@@ -102,7 +105,11 @@ public class TestPointTreeService : ITestPointTreeService
     // 树结构变更的写操作统一调用，下次查询触发缓存重建。
     private void InvalidateTreeCache()
     {
-        lock (_treeCacheLock) _treeCache = null;
+        lock (_treeCacheLock)
+        {
+            _treeCache = null;
+            _treeCacheVersion++;
+        }
     }
 
     public async Task<TestPointTreeNodeDto> AddAsync(long? parentId, string nodeText)
