@@ -232,13 +232,13 @@ public sealed class AdoProvider
 
     /// <summary>
     /// Everything the action does through this client runs on one connection and transaction,
-    /// committed when it ends. An exception rolls the transaction back and is rethrown, so the
-    /// result returned always reports success.
+    /// committed when it ends. An exception rolls the transaction back and is returned in the
+    /// result (IsSuccess false, ErrorException), not rethrown.
     /// </summary>
     public async Task<DbResult<bool>> UseTranAsync(Func<Task> action)
     {
         using var connection = _client.Open();
-        // Disposing the transaction without a commit rolls it back; the exception goes on.
+        // Disposing the transaction without a commit rolls it back.
         using var transaction = connection.BeginTransaction();
         _client.Transaction.Value = transaction;
         try
@@ -246,6 +246,10 @@ public sealed class AdoProvider
             await action();
             transaction.Commit();
             return new DbResult<bool> { IsSuccess = true, Data = true };
+        }
+        catch (Exception exception)
+        {
+            return new DbResult<bool> { IsSuccess = false, ErrorException = exception };
         }
         finally
         {

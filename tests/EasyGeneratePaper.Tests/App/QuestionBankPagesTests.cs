@@ -98,6 +98,9 @@ public sealed class QuestionBankPagesTests : IDisposable
         var source = Assert.Single(await Get<IRepository<TestQuestionContentSource>>().GetListAsync());
         Assert.Equal((1L, type.Id, origin.Id, 6d), (source.TestQuestionId, source.TestQuestionType, source.TestQuestionOrgin, source.DifficultyValue));
         Assert.Contains(await Get<IRepository<TestQuestionAudited>>().GetListAsync(), a => a.TestQuestionId == 1 && a.TestPointId == point.Id);
+        // Its pending row is gone, so a second submission fails in the transaction and says so.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Get<IQuestionAuditService>().AuditAsync(
+            new AuditSubmissionDto { TestQuestionId = 1, SelectedTestPointIds = [point.Id] }));
 
         await AddCheckedQuestionAsync(3, "第三题");
         vm = _host.Visit<QuestionAuditViewModel>("QuestionAudit");
@@ -129,6 +132,8 @@ public sealed class QuestionBankPagesTests : IDisposable
         Assert.Empty(await Get<IRepository<TestQuestionAudited>>().GetListAsync());
         Assert.Equal(StoredText, (await Get<IRepository<TestQuestionDuplicateCheck>>().GetByIdAsync(storedId))!.TestQuestionContent);
         Assert.Equal(1, await Get<IQuestionAuditService>().GetPendingCountAsync());
+        // The bank row is gone, so reversing again fails in the transaction and says so.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Get<IQuestionCorrectionService>().ReverseAuditAsync(storedId));
     }
 
     [Fact]

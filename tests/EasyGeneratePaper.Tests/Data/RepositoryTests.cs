@@ -46,17 +46,20 @@ public sealed class RepositoryTests : TempDatabase
     }
 
     [Fact]
-    public async Task UseTranAsync_DelegateThrows_LeavesNoRowAndRethrows()
+    public async Task UseTranAsync_DelegateThrows_LeavesNoRowAndReturnsTheError()
     {
         var scope = CreateScope();
         var questions = new QuestionRepository(scope);
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => scope.Ado.UseTranAsync(async () =>
+        var result = await scope.Ado.UseTranAsync(async () =>
         {
             await questions.InsertAsync(new TestQuestionAudited { TestQuestionId = 1 });
             Assert.Single(await questions.GetListAsync());
             throw new InvalidOperationException("题目不存在");
-        }));
+        });
+
+        Assert.False(result.IsSuccess);
+        Assert.IsType<InvalidOperationException>(result.ErrorException);
 
         Assert.Empty(await questions.GetListAsync());
     }
