@@ -11,7 +11,7 @@ namespace EasyGeneratePaper.Updater
     ///   内容根目录、安装目录、主程序路径、主进程 PID。
     /// 流程：等待主进程退出 → 复制新版本 → 启动主程序 → 清理更新临时目录。
     /// </summary>
-    internal static partial class Program
+    internal static class Program
     {
         private const int MaxCopyRetries = 10;
         private const int CopyRetryDelayMs = 500;
