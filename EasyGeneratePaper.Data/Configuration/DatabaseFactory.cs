@@ -600,7 +600,7 @@ public static class DatabaseFactory
             // Finds the highest existing numeric suffix for each yyyyMMdd prefix, so new numbers
             // carry on after it instead of colliding. A suffix that does not parse counts as 0.
             // For example, 20240105000007 gives the prefix 20240105 a max of 7.
-            var countByDate = list
+            var maxSuffixByDate = list
                 .Where(x => !string.IsNullOrWhiteSpace(x.QuestionNo) && x.QuestionNo.Length >= 8)
                 .GroupBy(x => x.QuestionNo!.Substring(0, 8))
                 .ToDictionary(g => g.Key, g => g.Max(x =>
@@ -616,7 +616,7 @@ public static class DatabaseFactory
             foreach (var dateGroup in unassigned.GroupBy(x => x.CreateTime == default ? DateTime.Today : x.CreateTime.Date).OrderBy(g => g.Key))
             {
                 var dateStr = dateGroup.Key.ToString("yyyyMMdd");
-                var next = countByDate.TryGetValue(dateStr, out var n) ? n : 0;
+                var next = maxSuffixByDate.TryGetValue(dateStr, out var n) ? n : 0;
                 foreach (var item in dateGroup.OrderBy(x => x.CreateTime).ThenBy(x => x.Id))
                 {
                     // Produces an 8-digit date plus a 6-digit counter. The next row after
