@@ -119,8 +119,7 @@ public static class DatabaseFactory
 
         // Numbers siblings from 1 within each parent, in Id order. For example, children with Ids
         // 3, 7 and 9 get SortOrder 1, 2 and 3.
-        var grouped = nodes.GroupBy(n => n.ParentId);
-        foreach (var group in grouped)
+        foreach (var group in nodes.GroupBy(n => n.ParentId))
         {
             int seq = 0;
             foreach (var node in group.OrderBy(n => n.Id))
