@@ -106,7 +106,7 @@ internal sealed class NetOfficeWordEngine : IOfficeConversionEngine
                 // the third file whatever its outcome.
                 progress?.Report(++done);
             }
-            return (IReadOnlyList<string>)failed;
+            return failed;
         });
     }
 
