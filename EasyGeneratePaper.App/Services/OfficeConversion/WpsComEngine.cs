@@ -313,8 +313,6 @@ internal sealed class WpsComEngine(string progId, string processName, ILogger lo
 
             ct.ThrowIfCancellationRequested();
 
-            dynamic wordDoc = document;
-
             // 逐个输出所有目标格式
             foreach (OfficeOutput output in file.Outputs)
             {
@@ -323,17 +321,17 @@ internal sealed class WpsComEngine(string progId, string processName, ILogger lo
                 if (output.FileFormat == WdFormatPdf)
                 {
                     // WPS PDF 输出采用窄边距、四号字号排版；若接口不支持则保持原格式
-                    ApplyPdfLayout(wordDoc);
+                    ApplyPdfLayout(document);
                 }
                 else if (output.FileFormat == WdFormatFilteredHtml)
                 {
                     // WPS 的 HTML 导出依赖图片采样密度选项；若未设置或不支持则图片将按默认 PPI 输出而显得模糊
-                    ApplyHtmlWebOptions(wordDoc, file.Options?.HtmlPixelsPerInch ?? DefaultHtmlPpi);
+                    ApplyHtmlWebOptions(document, file.Options?.HtmlPixelsPerInch ?? DefaultHtmlPpi);
                 }
-                SaveAs(wordDoc, output.TargetPath, output.FileFormat);
+                SaveAs(document, output.TargetPath, output.FileFormat);
             }
 
-            wordDoc.Close(false); // 不保存更改
+            document.Close(false); // 不保存更改
             // Clearing the reference stops the finally block from releasing the document a second
             // time.
             ReleaseComObject(document);
