@@ -2,7 +2,7 @@ namespace EasyGeneratePaper.Common.Markdown.Latex;
 
 /// <summary>
 /// LaTeX 表达式解析出来的中间 AST（数学树），独立于任何输出格式。
-/// 由 <see cref="LatexMathParser"/> 产出，由 OMML 生成器等下游模块消费。
+/// 由 <see cref="LatexParser"/> 产出，由 OMML 生成器等下游模块消费。
 /// </summary>
 public abstract class MathNode
 {

@@ -5,7 +5,7 @@ using EasyGeneratePaper.Common.Markdown.Latex;
 namespace EasyGeneratePaper.Common.Markdown.Omml;
 
 /// <summary>
-/// 把 LatexMathParser 产出的 MathNode AST 转换成 Open XML SDK 的数学元素树（OMML）。
+/// 把 LatexParser 产出的 MathNode AST 转换成 Open XML SDK 的数学元素树（OMML）。
 /// 输出的 OMML 可直接嵌入 Word 文档的段落里，Word / WPS 会把它渲染为原生公式。
 /// </summary>
 public static partial class OmmlBuilder
