@@ -451,8 +451,7 @@ public static class MarkdownDocxConverter
             }
 
             text.Text = tag;
-            Run r = run;
-            var rPr = r.RunProperties ?? (r.RunProperties = new RunProperties());
+            var rPr = run.RunProperties ?? (run.RunProperties = new RunProperties());
             EnsureFonts(rPr, "黑体", "Times New Roman");
             EnsureBold(rPr);
             EnsureColor(rPr, color);
@@ -608,8 +607,8 @@ public static class MarkdownDocxConverter
         }
         else
         {
-            cx = (long)imageSize.Value.Width * EmuPerPixel;
-            cy = (long)imageSize.Value.Height * EmuPerPixel;
+            cx = imageSize.Value.Width * EmuPerPixel;
+            cy = imageSize.Value.Height * EmuPerPixel;
             if (cx > MaxImageWidthEmu)
             {
                 cy = cy * MaxImageWidthEmu / cx;
@@ -621,7 +620,7 @@ public static class MarkdownDocxConverter
             new DW.Inline(
                 new DW.Extent { Cx = cx, Cy = cy },
                 new DW.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-                new DW.DocProperties { Id = (UInt32Value)(uint)(idx + 1), Name = $"Picture {idx + 1}" },
+                new DW.DocProperties { Id = (uint)(idx + 1), Name = $"Picture {idx + 1}" },
                 new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks { NoChangeAspect = true }),
                 new A.Graphic(
                     new A.GraphicData(
