@@ -215,17 +215,17 @@ public static class MarkdownDocxConverter
 
         // 1) 下载图片 -> 替换为图片占位
         List<(byte[] bytes, string mime)> images = [];
-        var md2 = await ExtractImagesAsync(md, images, report, ct).ConfigureAwait(false);
+        var withImagePlaceholders = await ExtractImagesAsync(md, images, report, ct).ConfigureAwait(false);
         report.ImagesInlined = images.Count;
         report.ImagesFailed = report.ImageErrors.Count; // data URI 原样保留，不算失败
 
         // 2) 公式 -> 公式占位
         List<(string latex, bool block)> formulas = [];
-        var md3 = ExtractFormulas(md2, formulas);
+        var withMathPlaceholders = ExtractFormulas(withImagePlaceholders, formulas);
         report.MathTotal = formulas.Count;
 
         // 3) 防止 Markdig 把 "A." / "1." 识别为有序列表
-        var protectedMd = ProtectListMarkers(md3);
+        var protectedMd = ProtectListMarkers(withMathPlaceholders);
 
         // 4) Markdown -> HTML（启用高级扩展：表格等）
         var pipeline = new MarkdownPipelineBuilder().UseAdvancedExtensions().Build();
@@ -444,10 +444,10 @@ public static class MarkdownDocxConverter
             var rest = text.Text[tag.Length..];
             if (rest.Length > 0) // 把「【题目】」后的正文拆出去（同一 Run 内常见）
             {
-                Run r2 = (Run)run.CloneNode(true);
-                r2.RemoveAllChildren<Text>();
-                r2.Append(new Text(rest) { Space = SpaceProcessingModeValues.Preserve });
-                run.Parent!.InsertAfter(r2, run);
+                Run restRun = (Run)run.CloneNode(true);
+                restRun.RemoveAllChildren<Text>();
+                restRun.Append(new Text(rest) { Space = SpaceProcessingModeValues.Preserve });
+                run.Parent!.InsertAfter(restRun, run);
             }
 
             text.Text = tag;
