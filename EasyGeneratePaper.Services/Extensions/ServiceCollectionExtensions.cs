@@ -53,7 +53,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IQuestionAuditHtmlService, QuestionAuditHtmlService>();
 
         // 注册题目HTML内容处理服务（含 EqField 预处理内部依赖）
-        services.AddSingleton<IDocxPreprocessor, EqFieldToOmmLPreprocessor>();
+        services.AddSingleton<IDocxPreprocessor, EqFieldToOmmlPreprocessor>();
         services.AddSingleton<IDocxPreprocessingPipeline, DocxPreprocessingPipeline>();
         services.AddSingleton<IQuestionHtmlService, QuestionHtmlService>();
 

@@ -14,7 +14,7 @@ namespace EasyGeneratePaper.Services.Implementations;
 /// 把 Word 旧式公式域（EQ 域，如 EQ \f(1,2)）改写为原生公式 &lt;m:oMath&gt;。
 /// 支持试卷常见开关：\f 分式、\r 根式、\s\up/\do 上下标、\b 括号；读不懂的域保持原样。
 /// </summary>
-public sealed class EqFieldToOmmLPreprocessor : IDocxPreprocessor
+public sealed class EqFieldToOmmlPreprocessor : IDocxPreprocessor
 {
     private static readonly Regex EqInstruction = new(@"^\s*EQ\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
