@@ -6,7 +6,7 @@ namespace EasyGeneratePaper.Services.Common;
 /// <summary>与服务端存储格式对齐的密码哈希算法（MD5 小写十六进制摘要）。</summary>
 public static class PasswordHasher
 {
-    private const string Salt = "x2";
+    private const string HexFormat = "x2";
 
     public static string Hash(string password)
     {
@@ -14,7 +14,7 @@ public static class PasswordHasher
         var hash = MD5.HashData(Encoding.UTF8.GetBytes(password));
         foreach (var b in hash)
         {
-            sb.Append(b.ToString(Salt));
+            sb.Append(b.ToString(HexFormat));
         }
         return sb.ToString();
     }

@@ -130,11 +130,11 @@ public sealed class QuestionCorrectionService : IQuestionCorrectionService
                 // joined text follows that order, e.g. points A, B, A become "A/B".
                 var distinctIds = testPointIds.Distinct().ToList();
 
-                var nodeDict = await _db.Queryable<TestPointTree>()
+                var nodes = await _db.Queryable<TestPointTree>()
                     .Where(x => distinctIds.Contains(x.Id))
                     .ToListAsync(ct);
 
-                var nodeMap = nodeDict.ToDictionary(
+                var nodeMap = nodes.ToDictionary(
                         n => n.Id,
                         n => n.NodeText);
 
