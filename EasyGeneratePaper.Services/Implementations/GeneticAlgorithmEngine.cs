@@ -89,11 +89,11 @@ public sealed class GeneticAlgorithmEngine : IGeneticAlgorithmEngine
             var next = population.OrderByDescending(c => c.Fitness).Take(EliteCount).ToList();
             while (next.Count < populationSize)
             {
-                var a = Tournament(population).Genes;
-                var b = Tournament(population).Genes;
+                var parentA = Tournament(population).Genes;
+                var parentB = Tournament(population).Genes;
                 var child = rng.NextDouble() < CrossoverRate
-                    ? types.Select((t, k) => Sample(a[k].Union(b[k]).ToArray(), t.Count)).ToArray()
-                    : a.Select(g => (int[])g.Clone()).ToArray();
+                    ? types.Select((t, k) => Sample(parentA[k].Union(parentB[k]).ToArray(), t.Count)).ToArray()
+                    : parentA.Select(g => (int[])g.Clone()).ToArray();
                 Mutate(child);
                 next.Add(Evaluate(child));
             }
