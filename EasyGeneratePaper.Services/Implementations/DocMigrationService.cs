@@ -61,8 +61,8 @@ public sealed class DocMigrationService : IDocMigrationService
                 return;
             _cts = new CancellationTokenSource();
             var token = _cts.Token;
-            _migrationTask = Task.Run((Func<Task>)(async () =>
-                await MigrateAsync(baseDirectory, token, progress).ConfigureAwait(false)));
+            _migrationTask = Task.Run(async () =>
+                await MigrateAsync(baseDirectory, token, progress).ConfigureAwait(false));
         }
     }
 

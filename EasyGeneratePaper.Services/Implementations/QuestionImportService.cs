@@ -71,7 +71,7 @@ public sealed partial class QuestionImportService : IQuestionImportService
                 IsValid = isValid,
                 QuestionCount = parseResult.QuestionCount,
                 AnswerCount = parseResult.AnswerCount,
-                PaperType = isValid ? (QuestionPaperType?)parseResult.PaperType : null,
+                PaperType = isValid ? parseResult.PaperType : null,
                 Errors = parseResult.Errors
             };
         });
