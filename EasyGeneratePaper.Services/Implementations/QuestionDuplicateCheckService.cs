@@ -162,11 +162,9 @@ public sealed class QuestionDuplicateCheckService : IQuestionDuplicateCheckServi
         {
             // Counts flagged questions, not result rows; ConfirmAsNew clears the flag, so
             // confirmed-new questions drop out of this count.
-            var count = await _checkRepository.Queryable()
+            return await _checkRepository.Queryable()
                 .Where(x => x.IsDuplicateCheck == true && x.IsDuplicateTestQuestion == true)
                 .CountAsync();
-
-            return count;
         }
         catch (Exception ex)
         {

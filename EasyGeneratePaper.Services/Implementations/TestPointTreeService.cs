@@ -69,9 +69,8 @@ public class TestPointTreeService : ITestPointTreeService
             var rows = await _questionAuditedRepository.Queryable()
                 .Select(x => new { x.TestQuestionId, x.TestPointId })
                 .ToListAsync(ct);
-            var groups = rows.GroupBy(x => x.TestPointId)
+            return rows.GroupBy(x => x.TestPointId)
                 .ToDictionary(g => g.Key, g => g.Select(x => x.TestQuestionId).Distinct().Count());
-            return groups;
         }
         catch (Exception ex)
         {
@@ -85,8 +84,7 @@ public class TestPointTreeService : ITestPointTreeService
 
         DateTime start = DateTime.Now;
         var all = await _repository.GetListAsync();
-        TimeSpan end= DateTime.Now - start;
-        double elapsed = end.TotalMilliseconds;
+        double elapsed = (DateTime.Now - start).TotalMilliseconds;
         _logger.LogInformation($"查询考点树耗时：{elapsed} ms");
         start = DateTime.Now;
         var byParent = all
