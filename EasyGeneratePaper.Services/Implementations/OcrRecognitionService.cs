@@ -6,7 +6,7 @@ using Microsoft.Extensions.Logging;
 namespace EasyGeneratePaper.Services.Implementations;
 
 /// <summary>
-/// OCR 识别编排服务实现（阶段⑦.deepseek-ocr，docs/方案/02 §8.4.2）。
+/// OCR 识别编排服务实现。
 /// 编排流程：校验 → 检查额度 → 调引擎 → 产出 md → 转 docx → 刷新额度 → 返回产物。
 /// 引擎走适配器（IOcrEngine）；额度走本地滚动 24h（IOcrQuotaService）。
 /// </summary>

@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace EasyGeneratePaper.Services.Implementations;
 
 /// <summary>
-/// 选题组卷拼装服务实现（docs/方案/01 §8.5 · 方案 04 §6）：
+/// 选题组卷拼装服务实现：
 /// 按既有后端基准算法拼出试卷/答案/讲评卷三份 .docx（与 C# WinForm、试点 Java 等价）。
 /// </summary>
 public sealed class PaperAssemblyService : IPaperAssemblyService
@@ -76,7 +76,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         var answerPath = Path.Combine(request.OutputDirectory, $"{fileName}-答案.docx");
         var commentPath = Path.Combine(request.OutputDirectory, $"{fileName}-讲评卷.docx");
 
-        // 讲评卷信息块（docs/方案/01 §8.5.3）：一次查全部题目元信息；查询失败降级为空（缺失时 AppendMetadataBlock 跳过信息块）
+        // 讲评卷信息块：一次查全部题目元信息；查询失败降级为空（缺失时 AppendMetadataBlock 跳过信息块）
         var metadata = await GetMetadataAsync(request.Items, ct);
 
         // The three documents are written one after another with no rollback; if a later one
@@ -94,7 +94,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     }
 
     /// <summary>
-    /// 讲评卷专用：一次查全部候选题目元信息（审核文件服务 GET /api/v1/question/metadata，方案 01 §8.5.5/§11）。
+    /// 讲评卷专用：一次查全部候选题目元信息（审核文件服务 GET /api/v1/question/metadata）。
     /// 查询失败仅记录警告并降级为空字典（讲评卷仍可生成，信息块跳过），不阻断拼卷。
     /// </summary>
     private async Task<IReadOnlyDictionary<long, QuestionMetadataDto>> GetMetadataAsync(
@@ -150,11 +150,11 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
             var titleText = $"{OpenXmlHelpers.NumberToChinese(section)}、{typeName}（本大题共 {group_items.Count} 道小题）";
             body.Append(OpenXmlHelpers.CreateTitleParagraph(titleText));
 
-            // 间距行数 = 该题型第一题的配置值，对齐 Java：在循环外取 get(0) 一次（方案 01 §8.5.5）
+            // 间距行数 = 该题型第一题的配置值，对齐 Java：在循环外取 get(0) 一次
             var spacingLines = Math.Max(0, group_items[0].QuestionSpacingLines);
 
             // 题间分隔（拼题号之前）：空白段按配置行数，紧跟上一题（对齐 Java QuestionSpaceSet；
-            // 开关条件为间距行数 > 0，对齐 Java spaceSet == 1，方案 01 §7.2）
+            // 开关条件为间距行数 > 0，对齐 Java spaceSet == 1）
             for (var i = 0; i < group_items.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -186,20 +186,20 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         switch (kind)
         {
             case AssemblyKind.Paper:
-                // 试卷卷：⭐ 题型分区（2026-07-18 用户决策）取 question.docx 安静题面，
+                // 试卷卷：题型分区取 question.docx 安静题面，
                 // "N. " 拼题号前缀定本卷题号（getBodyPaper 对齐）
                 AppendSourceBody(body, targetMainPart, item, QuestionFileKind.Question,
                     $"{item.GlobalNumber}. ");
                 break;
             case AssemblyKind.Answer:
-                // 答案卷：⭐ 题型分区取 answer.docx，"N. 【答案】" 引导（getBodyAnswer 对齐）
+                // 答案卷：题型分区取 answer.docx，"N. 【答案】" 引导（getBodyAnswer 对齐）
                 AppendSourceBody(body, targetMainPart, item, QuestionFileKind.Answer,
                     $"{item.GlobalNumber}. 【答案】");
                 break;
             case AssemblyKind.Comment:
                 // 讲评卷单题块（getBodyComment 对齐）：question.docx +
                 // 【答案】fwbho3 块 + 信息块（编号·难度·使用次数·考点）。
-                // 源始终是 OSS docx（方案 01 §8.5 铁律，2026-07-18 裁定）。
+                // 源始终是 OSS docx。
                 AppendSourceBody(body, targetMainPart, item, QuestionFileKind.Question,
                     $"{item.GlobalNumber}. ");
                 // Trailing blank paragraphs of the question are trimmed so the answer block
@@ -216,7 +216,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
 
     /// <summary>
     /// 讲评卷信息块追加（addMetadataBlock 对齐）：元信息从本轮查询结果取（不读文件），
-    /// 格式 `【题目编号】xxx    【难度】数值    【使用次数】n` + `【考点】xxx`（方案 01 §8.5.3）。
+    /// 格式 `【题目编号】xxx    【难度】数值    【使用次数】n` + `【考点】xxx`。
     /// 查不到该题元信息（含查询失败降级的空字典）→ 记录警告并跳过信息块，不阻断。
     /// </summary>
     private void AppendMetadataBlock(
@@ -245,8 +245,8 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     }
 
     /// <summary>
-    /// 题间分隔：空白段辅助，对齐 Java QuestionSpaceSet（方案 01 §7.2/§7.3）。
-    /// 间距行数 = question_type.question_spacing（0-6，配置域决定，方案 07 §5.3）：
+    /// 题间分隔：空白段辅助，对齐 Java QuestionSpaceSet。
+    /// 间距行数 = question_type.question_spacing（0-6，配置域决定）：
     /// 开关条件 >0（对齐 Java spaceSet == 1）；空白段条数 = 配置值（不再写死）。
     /// 空白段紧跟上一题（先裁掉 Word 段间尾随空行）。
     /// </summary>
@@ -263,7 +263,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     /// 裁掉 body 末尾连续的空段落（无文本、无图片/对象/表格等内容）。
     /// 用于两类场景：
     /// ① 讲评卷的题号「题目：」与 fwbho3 块之间（Java 两行无空格首尾衔接）；
-    /// ② ⭐ 题间分隔之前（对齐 Java QuestionSpaceSet）：拼题号前紧跟上一题（2026-07-18 用户决策，方案 01 §7.2）。
+    /// ② 题间分隔之前（对齐 Java QuestionSpaceSet）：拼题号前紧跟上一题。
     /// 只在当前 body 末尾操作（刚 Clone 进来的题目素材块 / 分隔空白段），不伤害源文件与已拼内容。
     /// </summary>
     private static void RemoveTrailingEmptyParagraphs(Body body)
@@ -300,9 +300,9 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     /// <summary>
     /// 追加题目<b>源 docx</b> body 内容到目标 body，前缀加在首段（对齐 Java getBodyPaper /
     /// getBodyAnswer / getBodyComment：拼卷直接用 OSS 原件——题目用 question.docx 的
-    /// 安静题面（题型分区，⭐ 2026-07-18 用户决策），讲评卷对齐 getBodyComment）。
+    /// 安静题面（题型分区），讲评卷对齐 getBodyComment）。
     /// 源 docx：过滤 sectPr（节边界）+ 媒体迁移 + 克隆追加；缺失/异常/非 docx
-    /// （.doc 未迁移）降级为占位文本，不阻断拼卷（docs/方案/01 §8.5.4）。
+    /// （.doc 未迁移）降级为占位文本，不阻断拼卷。
     /// </summary>
     private void AppendSourceBody(
         Body targetBody,
@@ -357,7 +357,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
                 return;
             }
 
-            // 媒体迁移（docs/方案/05 §3.4）：克隆节点来自题目独立源文件，内嵌 rId 在目标包不存在
+            // 媒体迁移：克隆节点来自题目独立源文件，内嵌 rId 在目标包不存在
             // 必须迁移：复制图片数据到目标包并改写 blip rId，否则 Word 提示文件损坏（ExternalRelationship 缺失）
             DocxMediaMigrator.MigrateMedia(cloned, sourceMainPart, targetMainPart, _logger);
 
@@ -387,7 +387,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         }
     }
 
-    /// <summary>源类型的占位/警告文案名（内部枚举，不参与 Java 字符串契约，见方案 01 §2.2）。</summary>
+    /// <summary>源类型的占位/警告文案名（内部枚举，不参与 Java 字符串契约）。</summary>
     private static string SourceKindName(QuestionFileKind kind) => kind switch
     {
         QuestionFileKind.Question => "题目",

@@ -8,7 +8,7 @@ namespace EasyGeneratePaper.Services.Implementations;
 /// <summary>
 /// 题目 / 答案 HTML 按需转换服务实现。
 ///
-/// 行为契约（v2 按需 HTML 设计）：
+/// 行为契约（按需 HTML）：
 /// 1. 默认只返回本地已生成的 HTML（零转换）。HTML 缺失时，若对应 docx 存在则按需
 ///    调用 IDocxToHtmlConverter.ConvertAsync 生成 HTML 供预览；若 docx 也缺失则降级返回 null。
 /// 2. 转换失败或文件缺失时降级为 null，由前端跳过内容区渲染、保留详情面板，绝不抛出。

@@ -7,7 +7,7 @@ using SqlSugar;
 namespace EasyGeneratePaper.Services.Implementations;
 
 /// <summary>
-/// 题目元信息批量查询服务实现（Story 6.1）。
+/// 题目元信息批量查询服务实现。
 /// 优化：用少量批量查询拿全部题目的 难度/使用次数/知识点，避免逐题访问。
 /// </summary>
 public sealed class QuestionMetadataService : IQuestionMetadataService

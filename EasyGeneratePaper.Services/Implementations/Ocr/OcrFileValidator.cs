@@ -8,7 +8,7 @@ namespace EasyGeneratePaper.Services.Implementations.Ocr;
 /// <summary>
 /// OCR 文件校验配置。
 /// <para>
-/// 限制与 task.md §7.1 对齐：单文件 ≤ 50MB，PDF 建议 ≤ 5MB 且 ≤ 10 页。
+/// 限制：单文件 ≤ 50MB，PDF 建议 ≤ 5MB 且 ≤ 10 页。
 /// 超过页数阈值的长推卷请先拆分后再识别（推卷典型尺寸 10–30 页，建议拆成 5–10 页一份）。
 /// </para>
 /// </summary>
@@ -28,7 +28,7 @@ public sealed record OcrFileValidationOptions(
 }
 
 /// <summary>
-/// 识别前文件校验（task.md §1.1 / §7.1）。
+/// 识别前文件校验。
 /// <para>
 /// 职责：在发起 OCR 请求前对本地文件做格式、大小、页数校验，尽早给出明确提示；
 /// 同时在校验通过后返回文档形态（Pdf / Image）与页数，供识别流程与配额估算直接使用。

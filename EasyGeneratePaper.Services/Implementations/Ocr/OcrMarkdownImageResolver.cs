@@ -3,9 +3,9 @@ using System.Text.RegularExpressions;
 namespace EasyGeneratePaper.Services.Implementations.Ocr;
 
 /// <summary>
-/// 将 OCR 返回的 Markdown 中的图片占位引用替换为本地路径（task.md §4.2.3）。
+/// 将 OCR 返回的 Markdown 中的图片占位引用替换为本地路径。
 /// <para>
-/// task.md §4.2.3 明确：<c>merged.md</c> 中图片以 Base64 或下载到本地的方式呈现时可直接显示；
+/// <c>merged.md</c> 中图片以 Base64 或下载到本地的方式呈现时可直接显示；
 /// 当 API 仅返回外链形态时（有效期约 24 小时），需根据下载结果将图片引用替换为本地路径。
 /// 本类在解压完成后基于 <c>fileName → 本地绝对路径</c> 映射完成替换。
 /// </para>
@@ -41,7 +41,7 @@ public static class OcrMarkdownImageResolver
         foreach (var kv in imageMap)
         {
             var key = kv.Key;
-            // 防御空值：OCR JSON 可能携带奇怪引用（task.md §4.5），此处先跳过不会抛 NPE。
+            // 防御空值：OCR JSON 可能携带奇怪引用，此处先跳过不会抛 NPE。
             if (string.IsNullOrWhiteSpace(key) || string.IsNullOrWhiteSpace(kv.Value)) continue;
 
             var normalizedKeyVal = NormalizeKey(key);
@@ -95,7 +95,7 @@ public static class OcrMarkdownImageResolver
             return prefix + localPath + suffix;
         });
 
-        // 将替换失败数同步回调用方（task.md §4.2.3 常见坑：未下载成功的图片需提示重新解析）。
+        // 将替换失败数同步回调用方（未下载成功的图片需提示重新解析）。
         unresolvedCount = localUnresolved;
         return replaced;
     }

@@ -1,7 +1,7 @@
 namespace EasyGeneratePaper.Services.Implementations.Ocr;
 
 /// <summary>
-/// OCR 识别错误瞬时性判定（task.md §5.4 限流/异常兜底）。
+/// OCR 识别错误瞬时性判定（限流/异常兜底）。
 /// <para>
 /// 瞬时性错误（遇到即可重试）：
 /// <list type="bullet">
@@ -69,7 +69,7 @@ public static class OcrTransientErrorClassifier
     }
 
     /// <summary>
-    /// 将错误码 / HTTP 失败 / 异常转换为用户可读的中文提示（task.md §5.4 / §11.4）。
+    /// 将错误码 / HTTP 失败 / 异常转换为用户可读的中文提示。
     /// </summary>
     /// <param name="httpStatusCode">HTTP 状态码；非 200。</param>
     /// <param name="apiCode">API 返回的业务 <c>code</c>；可为 null。</param>
