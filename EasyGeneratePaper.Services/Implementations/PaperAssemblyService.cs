@@ -198,7 +198,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
                 break;
             case AssemblyKind.Comment:
                 // 讲评卷单题块（getBodyComment 对齐）：question.docx +
-                // 【答案】fwbho3 块 + 信息块（编号·难度·使用次数·考点）。
+                // 【答案】answer.docx 块 + 信息块（编号·难度·使用次数·考点）。
                 // 源始终是 OSS docx。
                 AppendSourceBody(body, targetMainPart, item, QuestionFileKind.Question,
                     $"{item.GlobalNumber}. ");
@@ -262,7 +262,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
     /// <summary>
     /// 裁掉 body 末尾连续的空段落（无文本、无图片/对象/表格等内容）。
     /// 用于两类场景：
-    /// ① 讲评卷的题号「题目：」与 fwbho3 块之间（Java 两行无空格首尾衔接）；
+    /// ① 讲评卷的题号「题目：」与 answer.docx 块之间（Java 两行无空格首尾衔接）；
     /// ② 题间分隔之前（对齐 Java QuestionSpaceSet）：拼题号前紧跟上一题。
     /// 只在当前 body 末尾操作（刚 Clone 进来的题目素材块 / 分隔空白段），不伤害源文件与已拼内容。
     /// </summary>
