@@ -78,7 +78,7 @@ public partial class QuestionParameterItemTabViewModel : ViewModelBase
     /// <summary>
     /// 列表里"题目间距"列是否展示。
     /// </summary>
-    public bool ShowSpacingEditor => _updateSpacingAsync is not null;
+    public bool ShowSpacingColumn => _updateSpacingAsync is not null;
 
     [RelayCommand]
     private async Task LoadAsync()
