@@ -442,7 +442,7 @@ public partial class ManualPaperViewModel : ViewModelBase
             await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Render);
 
             var questions = BasketItems.ToList();
-            var window = new PreviewPaperWindow(questions, isAutoPaper: false);
+            var window = new PreviewPaperWindow(questions, skipFinalizeExport: false);
 
             // 预览窗体模态居中到组卷主窗体（需求 6.2.11.3）
             if (Application.Current.MainWindow is { } owner && !ReferenceEquals(owner, window))

@@ -15,16 +15,16 @@ public partial class PreviewPaperWindow : Window
     private readonly PreviewPaperViewModel _viewModel;
 
     /// <param name="questions">试题篮中的题目。</param>
-    /// <param name="isAutoPaper">为 true 时（组卷记录重新打开）只导出，不再记录组卷与上报日志。</param>
+    /// <param name="skipFinalizeExport">为 true 时（组卷记录重新打开）只导出，不再记录组卷与上报日志。</param>
     /// <param name="generateWay">组卷方式，缺省为手动组卷。</param>
-    public PreviewPaperWindow(IReadOnlyList<ManualPaperQuestionDto> questions, bool isAutoPaper, string? generateWay = null)
+    public PreviewPaperWindow(IReadOnlyList<ManualPaperQuestionDto> questions, bool skipFinalizeExport, string? generateWay = null)
     {
         InitializeComponent();
 
         // ActivatorUtilities cannot match a null argument to a parameter, so a missing way is
         // passed as an empty string, which the view model treats the same.
         _viewModel = ActivatorUtilities.CreateInstance<PreviewPaperViewModel>(
-            Ioc.Default, questions, isAutoPaper, generateWay ?? string.Empty);
+            Ioc.Default, questions, skipFinalizeExport, generateWay ?? string.Empty);
         DataContext = _viewModel;
 
         // 题目卡片渲染完成即隐藏加载层（视图模型仅在没有卡片或卡片均无 HTML 时清除该标记）

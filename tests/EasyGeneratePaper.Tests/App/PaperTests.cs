@@ -29,9 +29,9 @@ public sealed class PaperTests : IDisposable
     private async Task<PaperBank> BankAsync() => _bank = await PaperBank.FillAsync(_host);
 
     /// <summary>As PreviewPaperWindow builds its view model and PrepareAsync loads it.</summary>
-    private async Task<PreviewPaperViewModel> PreviewAsync(IReadOnlyList<ManualPaperQuestionDto> questions, bool isAutoPaper)
+    private async Task<PreviewPaperViewModel> PreviewAsync(IReadOnlyList<ManualPaperQuestionDto> questions, bool skipFinalizeExport)
     {
-        var preview = ActivatorUtilities.CreateInstance<PreviewPaperViewModel>(_host.Provider, questions, isAutoPaper, string.Empty);
+        var preview = ActivatorUtilities.CreateInstance<PreviewPaperViewModel>(_host.Provider, questions, skipFinalizeExport, string.Empty);
         await preview.InitializeAsync();
         return preview;
     }
@@ -133,7 +133,7 @@ public sealed class PaperTests : IDisposable
         await SearchAsync(manual, bank.Choice);
         foreach (var question in manual.Items.ToList()) manual.ToggleBasketCommand.Execute(question);
 
-        var preview = await PreviewAsync(manual.BasketItems.ToList(), isAutoPaper: false);
+        var preview = await PreviewAsync(manual.BasketItems.ToList(), skipFinalizeExport: false);
         // Types in their set order, easier first within a type; without Office the PDF preview fails.
         Assert.Equal(Enumerable.Range(0, 5).Select(bank.Id), preview.QuestionCards.Select(c => c.TestQuestionId));
         Assert.Null(preview.PreviewPdfPath);
@@ -172,7 +172,7 @@ public sealed class PaperTests : IDisposable
         var manual = await ManualAsync();
         await SearchAsync(manual, bank.Blank);
         manual.ToggleBasketCommand.Execute(manual.Items[0]);
-        var preview = await PreviewAsync(manual.BasketItems.ToList(), isAutoPaper: false);
+        var preview = await PreviewAsync(manual.BasketItems.ToList(), skipFinalizeExport: false);
         preview.PaperName = "高一/期中";
         _picked.Folder = _host.Root;
 
@@ -212,7 +212,7 @@ public sealed class PaperTests : IDisposable
 
         // View: restore the paper's questions, then preview them with recording skipped.
         var stored = (await _host.Get<IPaperHistoryService>().SearchAsync(new PaperHistorySearchRequest { Keyword = "期末" })).Items[0];
-        var preview = await PreviewAsync(await _host.Get<IPaperHistoryService>().RestoreQuestionsAsync(stored.PaperData!), isAutoPaper: true);
+        var preview = await PreviewAsync(await _host.Get<IPaperHistoryService>().RestoreQuestionsAsync(stored.PaperData!), skipFinalizeExport: true);
         Assert.Equal(Enumerable.Range(0, 5).Select(bank.Id), preview.QuestionCards.Select(c => c.TestQuestionId));
         Assert.Equal("选择题 3 题  填空题 2 题", preview.TypeStatsText);
         preview.PaperName = "期末复习卷";
@@ -249,7 +249,7 @@ public sealed class PaperTests : IDisposable
     [Fact]
     public async Task ErrorPaths_BlankNameEmptyBasketMissingConditions_ShowWarnings()
     {
-        var preview = await PreviewAsync([], isAutoPaper: false);
+        var preview = await PreviewAsync([], skipFinalizeExport: false);
         await preview.ExportCommand.ExecuteAsync(null);
         Assert.Equal("请输入试卷名称。", preview.MessageText);
         preview.PaperName = "空卷";
