@@ -357,7 +357,7 @@ public partial class IntelligentPaperViewModel : ViewModelBase
     private void IncreaseCount(QuestionTypeCountItem? item)
     {
         // Counts stay within 0 to 99 through these commands.
-        if (item is null || item.Count >= 99)
+        if (item is null || item.Count >= QuestionTypeCountItem.MaxCount)
         {
             return;
         }
