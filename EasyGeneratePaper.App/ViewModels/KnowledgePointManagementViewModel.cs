@@ -319,10 +319,10 @@ public partial class KnowledgePointManagementViewModel : ViewModelBase
         IsDeleting = true;
         try
         {
-            // DeleteAsync runs on the thread pool so the UI stays responsive; only Item1 is
+            // DeleteAsync runs on the thread pool so the UI stays responsive; only Success is
             // checked, and on false the tree is left untouched.
             var result = await Task.Run(async () => await _service.DeleteAsync(nodeToDelete.Id));
-            if (!result.Item1) return;
+            if (!result.Success) return;
 
             // The node is located by reference, not by Id, so it must be the same instance that is
             // held in the bound tree.
