@@ -93,7 +93,7 @@ public partial class LoginViewModel : ObservableValidator
                 _localSettings.SaveLoginCredential(Username.Trim(), RememberMe ? Password : null);
                 _currentUser.Set(response.Data?.UserNumber, response.Data?.Phone, response.Data?.UserName, response.Data?.Subject);
 
-                ReportLoginLogAsync(response.Data);
+                ReportLoginLog(response.Data);
 
                 // Sent last, after the credential is stored and the current user is set, so
                 // receivers see the signed-in state.
@@ -167,7 +167,7 @@ public partial class LoginViewModel : ObservableValidator
         return credential;
     }
 
-    private void ReportLoginLogAsync(LoginResult? login)
+    private void ReportLoginLog(LoginResult? login)
     {
         // Runs on a pool thread and is not awaited, so a slow question count or log upload never
         // delays the login success message; any exception is swallowed so the failure cannot

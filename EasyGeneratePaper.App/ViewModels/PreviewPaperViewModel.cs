@@ -253,7 +253,7 @@ public sealed partial class PreviewPaperViewModel : ViewModelBase
 
                 // The log report is not awaited, so the success message does not wait on the
                 // network.
-                ReportGeneratePaperLogAsync();
+                ReportGeneratePaperLog();
             }
 
             ShowMessage(
@@ -403,7 +403,7 @@ public sealed partial class PreviewPaperViewModel : ViewModelBase
     /// Runs on a pool thread and swallows every error, so a failed report never turns a finished
     /// export into a failure.
     /// </summary>
-    private void ReportGeneratePaperLogAsync()
+    private void ReportGeneratePaperLog()
     {
         _ = Task.Run(async () =>
         {
