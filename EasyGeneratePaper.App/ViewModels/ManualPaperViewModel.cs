@@ -169,7 +169,7 @@ public partial class ManualPaperViewModel : ViewModelBase
                 Nodes.Add(root);
                 RegisterNode(root);
             }
-            // 树加载后以一次批量查询获取各最末级知识点的有效题数，填充到各最末级节点（需求 6.1.8.1）
+            // 树加载后以一次批量查询获取各最末级知识点的有效题数，填充到各最末级节点
             var countByPoint = await _treeService.GetQuestionCountByPointAsync();
             FillValidQuestionCount(countByPoint);
         }
@@ -444,13 +444,13 @@ public partial class ManualPaperViewModel : ViewModelBase
             var questions = BasketItems.ToList();
             var window = new PreviewPaperWindow(questions, skipFinalizeExport: false);
 
-            // 预览窗体模态居中到组卷主窗体（需求 6.2.11.3）
+            // 预览窗体模态居中到组卷主窗体
             if (Application.Current.MainWindow is { } owner && !ReferenceEquals(owner, window))
                 window.Owner = owner;
 
             await window.PrepareAsync();
 
-            // 数据装配好后，关闭忙碌层再阻塞显示预览窗体（需求 6.2.11.2）
+            // 数据装配好后，关闭忙碌层再阻塞显示预览窗体
             IsBusy = false;
             window.ShowDialog();
         }
@@ -465,7 +465,7 @@ public partial class ManualPaperViewModel : ViewModelBase
         }
     }
 
-    // ── 试题篮"答案"：查看题目解析（需求 6.2.11.6）────────────────────────────────
+    // ── 试题篮"答案"：查看题目解析 ────────────────────────────────
 
     [ObservableProperty]
     private bool _isAnswerLoading;
@@ -540,7 +540,7 @@ public partial class ManualPaperViewModel : ViewModelBase
         }
     }
     /// <summary>
-    /// 将统计的有效题数填充到各最末级知识点节点（需求 6.1.8.1 '有效题'）。
+    /// 将统计的有效题数填充到各最末级知识点节点。
     /// </summary>
     private void FillValidQuestionCount(Dictionary<long, int> countByPoint)
     {
