@@ -210,7 +210,7 @@ public partial class LoginViewModel : ObservableValidator
         LoginCommand.NotifyCanExecuteChanged();
         if (value)
         {
-            // Clearing on start as well as at line 75 hides an old error as soon as a new attempt
+            // Clearing on start as well as in LoginAsync hides an old error as soon as a new attempt
             // begins.
             ErrorMessage = string.Empty;
         }
