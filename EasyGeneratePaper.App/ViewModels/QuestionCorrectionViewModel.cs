@@ -329,7 +329,7 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
         await LoadPageAsync(TotalPages).ConfigureAwait(true);
     }
 
-    /// <summary>编辑（参数：\"题目\" 或 \"答案\"）。</summary>
+    /// <summary>编辑（参数："题目" 或 "答案"）。</summary>
     [RelayCommand(CanExecute = nameof(CanEditOrRefresh))]
     private async Task EditAsync(string? kind)
     {
@@ -361,7 +361,7 @@ public partial class QuestionCorrectionViewModel : ViewModelBase
         }
     }
 
-    /// <summary>刷新（参数：\"题目\" 或 \"答案\"）。</summary>
+    /// <summary>刷新（参数："题目" 或 "答案"）。</summary>
     [RelayCommand(CanExecute = nameof(CanEditOrRefresh))]
     private async Task RefreshAsync(string? kind)
     {
