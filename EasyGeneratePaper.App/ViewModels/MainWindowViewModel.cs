@@ -594,14 +594,14 @@ public partial class MainWindowViewModel : ViewModelBase,
         AddMenuItem(groupPaper, "人工组卷", "ManualPaper",
             PackIconKind.HandBackRightOutline, "手动选题，自定义编排试卷结构");
         AddMenuItem(groupPaper, "组卷记录", "PaperHistory",
-            PackIconKind.HistoryCircularOutline, "查看历史组卷记录");
+            PackIconKind.History, "查看历史组卷记录");
         NavigationGroups.Add(groupPaper);
 
         // --- 题目管理 ---
         var groupManage = new NavigationGroup
         {
             Title = "题目管理",
-            Icon = PackIconKind.FileCabinetOutline,
+            Icon = PackIconKind.FileCabinet,
             IsExpanded = true
         };
         AddMenuItem(groupManage, "题目导入", "QuestionImport",
@@ -619,20 +619,20 @@ public partial class MainWindowViewModel : ViewModelBase,
         var groupAi = new NavigationGroup
         {
             Title = "AI 工具",
-            Icon = PackIconKind.AssistantOutline,
+            Icon = PackIconKind.Assistant,
             IsExpanded = true
         };
         AddMenuItem(groupAi, "OCR 智能识别", "OcrRecognition",
             PackIconKind.TextRecognition, "识别PDF或图片中的题目内容");
         AddMenuItem(groupAi, "自动增加标识符", "AutoAddIdentifier",
-            PackIconKind.IdentifierOutline, "为题目自动添加标识符");
+            PackIconKind.Identifier, "为题目自动添加标识符");
         NavigationGroups.Add(groupAi);
 
         // --- 题库管理 ---
         var groupLibrary = new NavigationGroup
         {
             Title = "题库管理",
-            Icon = PackIconKind.FolderOzonOutline,
+            Icon = PackIconKind.FolderOpenOutline,
             IsExpanded = true
         };
         AddMenuItem(groupLibrary, "考点管理", "KnowledgePointManagement",
