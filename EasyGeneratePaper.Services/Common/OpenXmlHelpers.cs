@@ -13,7 +13,7 @@ internal static class OpenXmlHelpers
     private const string SiHao = "28";
 
     /// <summary>段落默认后间距 6pt。</summary>
-    public const string ParagraphAfter = "120";
+    private const string ParagraphAfter = "120";
 
     /// <summary>标题字体：中文黑体加粗、英文/数字 Times New Roman、12pt。</summary>
     public static RunProperties SimHeiBold() => CreateRunProperties("SimHei", bold: true, fontSize: XiaoSi);

@@ -321,7 +321,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         {
             _logger.LogWarning("题目 {Id} 的{Kind}源文件缺失，拼装降级为占位文本",
                 item.TestQuestionId, sourceKind);
-            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件缺失）", OpenXmlHelpers.ParagraphAfter));
+            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件缺失）"));
             return;
         }
         // Only the .docx extension is accepted, compared without regard to case; any other
@@ -331,7 +331,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
             // .doc（OLE 二进制）未迁移（COM 层已删除）——降级为占位文本，不阻断拼卷
             _logger.LogWarning("题目 {Id} 的{Kind}源为 .doc（未迁移），拼装降级为占位文本",
                 item.TestQuestionId, sourceKind);
-            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件缺失）", OpenXmlHelpers.ParagraphAfter));
+            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件缺失）"));
             return;
         }
 
@@ -353,7 +353,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
             // A source whose body holds only a sectPr counts as empty after filtering.
             if (cloned.Count == 0)
             {
-                targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}内容为空）", OpenXmlHelpers.ParagraphAfter));
+                targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}内容为空）"));
                 return;
             }
 
@@ -371,7 +371,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
             else
             {
                 // 首节点非段落（极少见）：前缀单独成段
-                targetBody.Append(OpenXmlHelpers.CreateBodyParagraph(prefix, OpenXmlHelpers.ParagraphAfter));
+                targetBody.Append(OpenXmlHelpers.CreateBodyParagraph(prefix));
             }
 
             foreach (var node in cloned)
@@ -383,7 +383,7 @@ public sealed class PaperAssemblyService : IPaperAssemblyService
         {
             _logger.LogWarning(ex, "题目 {Id} 的{Kind}源文件拼装失败，降级为占位文本",
                 item.TestQuestionId, sourceKind);
-            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件读取失败）", OpenXmlHelpers.ParagraphAfter));
+            targetBody.Append(OpenXmlHelpers.CreateBodyParagraph($"（{SourceKindName(sourceKind)}文件读取失败）"));
         }
     }
 
